@@ -6,7 +6,7 @@ namespace libPCSC
     public static class ReturnValues
     {
         
-        public static Boolean IsRet(UIntPtr result, Winscard.PCSC.PCSC_RETURN PResult)
+        public static Boolean IsRet(UIntPtr result, PCSC_RETURN PResult)
         {
             return UIntRet(result) == PResult;
         }
@@ -15,19 +15,19 @@ namespace libPCSC
         /// Converts a raw WinSCard result to the enum. Values the enum does not name pass through
         /// unchanged. If the conversion throws, the result maps to SCARD_F_UNKNOWN_ERROR.
         /// </summary>
-        public static Winscard.PCSC.PCSC_RETURN UIntRet(UIntPtr result)
+        public static PCSC_RETURN UIntRet(UIntPtr result)
         {
             try
             {
-                return (Winscard.PCSC.PCSC_RETURN)(long)(ulong)result;
+                return (PCSC_RETURN)(long)(ulong)result;
             }
             catch
             {
-                return Winscard.PCSC.PCSC_RETURN.SCARD_F_UNKNOWN_ERROR;
+                return PCSC_RETURN.SCARD_F_UNKNOWN_ERROR;
             }
         }
 
-        public static string StringifyError(Winscard.PCSC.PCSC_RETURN code)
+        public static string StringifyError(PCSC_RETURN code)
         {
             return HelperClass.GetAttrDesc(code);
         }

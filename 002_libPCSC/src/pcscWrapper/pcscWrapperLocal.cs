@@ -253,7 +253,7 @@ namespace libPCSC.pcscWrapper
 
             // The length from the first call is reused; if a reader is plugged in between the two
             // calls, the second call can fail with a buffer-too-small status and throw.
-            bReaders = new byte[(int)pcchReaders.ToUInt32()];
+            bReaders = new byte[(int)(uint)pcchReaders];
             retVal = SCardListReaders(hContext, null, bReaders, ref pcchReaders);
 
             if (!ReturnValues.IsRet(retVal, PCSC_RETURN.SCARD_S_SUCCESS))
@@ -808,8 +808,8 @@ namespace libPCSC.pcscWrapper
             }
             else
             {
-                byte[] ret = new byte[recvLength.ToUInt32()];
-                for (int i = 0; i < recvLength.ToUInt32(); i++)
+                byte[] ret = new byte[(uint)recvLength];
+                for (int i = 0; i < (uint)recvLength; i++)
                     ret[i] = pbRecvBuffer[i];
                 return ret;
             }

@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using libPCSC;
+using libPCSC.pcscRemote;
+using libPCSC.pcscWrapper;
+using Xunit;
+
+namespace Tests
+{
+    public class ApduTests
+    {
+        private static string Hex(byte[] b) => HelperClass.HexValuesToHexString(b);
+
+        [Fact]
+        public void ShortAndExtendedEncoding()
+        {
+            // Case 4 short: Lc, data, Le.
+            Assert.Equal("00A4000402AABB00", Hex(new APDU(0x00, 0xA4, 0x00, 0x04, new byte[] { 0xAA, 0xBB }, 0).COMMAND));
+            // Case 1: header only.
+            Assert.Equal("00440000", Hex(new APDU(0x00, 0x44, 0x00, 0x00).COMMAND));
+            // More than 128 data bytes switch to extended Lc (00 hi lo) and a two-byte Le.
+            byte[] cmd = new APDU(0x00, 0xD6, 0x00, 0x00, new byte[300], 0).COMMAND;
+            Assert.Equal(309, cmd.Length);
+            Assert.Equal("00012C", Hex(new[] { cmd[4], cmd[5], cmd[6] }));
+            // Extended case 2: the leading zero comes before the two Le bytes.
+            Assert.Equal("00B0000000" + "0000", Hex(new APDU(0x00, 0xB0, 0x00, 0x00, true, true).COMMAND));
+            // A large Le alone makes the APDU extended when data is set.
+            Assert.True(new APDU(0, 0, 0, 0, new byte[10], 200).isExtended);
+            Assert.False(new APDU(0, 0, 0, 0, new byte[128], 127).isExtended);
+            // The short form rejects data above 255 bytes.
+            Assert.Throws<OverflowException>(() => new APDU(0, 0xD6, 0, 0, new byte[256], 0).COMMANDNOEXT);
+        }
+
+        [Fact]
+        public void ResponseSplitsStatusWord()
+        {
+            RAPDU r = new RAPDU(new byte[] { 0x01, 0x02, 0x90, 0x00 });
+            Assert.True(r.is9000);
+            Assert.Equal(new byte[] { 0x01, 0x02 }, r.Response);
+            Assert.Equal(2, r.ResponseLength);
+            RAPDU sw = new RAPDU(new byte[] { 0x63, 0xC2 });
+            Assert.False(sw.is9000);
+            Assert.Equal(0x63C2, sw.StatusWord);
+            Assert.Null(sw.Response);
+            Assert.Equal(0, new RAPDU(new byte[] { 0x90 }).StatusWord);
+            Assert.Equal(0, new RAPDU(null).StatusWord);
+        }
+
+        [Fact]
+        public void TerminalFeaturesReadWholeEntriesOnly()
+        {
+            byte[] tlv = { 0x06, 0x04, 0x42, 0x33, 0x00, 0x12, 0x07, 0x04, 0x42, 0x33, 0x00, 0x13, 0x01, 0x04 };
+            TerminalFeatures f = new TerminalFeatures(tlv, (UIntPtr)tlv.Length);
+            Assert.Equal(0x42330012UL, (ulong)f.pVerifyPinDirect);
+            Assert.Equal(0x42330013UL, (ulong)f.pModifyPinDirect);
+            Assert.Equal(0UL, (ulong)f.pVerifyPinStart);
+        }
+
+        [Fact]
+        public void CommandArgsNeedApduDadAndId()
+        {
+            CommandArgs ok = new CommandArgs("ID=7&DAD=0&CAPDU=00A4040C");
+            Assert.True(ok.Valid);
+            Assert.Equal(7, ok.ID);
+            Assert.Equal(Target.ICC, ok.DAD);
+            Assert.Equal(new byte[] { 0x00, 0xA4, 0x04, 0x0C }, ok.APDU);
+
+            Assert.False(new CommandArgs("ID=7&DAD=9&CAPDU=00A4040C").Valid);
+            Assert.False(new CommandArgs("ID=7&DAD=0&CAPDU=00A4G").Valid);
+            Assert.False(new CommandArgs("ID=x&DAD=0&CAPDU=00A4").Valid);
+            Assert.Null(new CommandArgs("DAD=0&CAPDU=00A4").APDU);
+        }
+
+        [Fact]
+        public void MicroSdV3FramesOnPlainFile()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                using (FileStream f = new FileStream(path, FileMode.Create, FileAccess.ReadWrite))
+                {
+                    f.Write(new byte[4096], 0, 4096);
+                    pcscWrapperuSDv3.fsi_send(f, 0x01, new byte[] { 0x00, 0xA4, 0x00, 0x0C });
+                    byte[] block = new byte[512];
+                    f.Seek(0, SeekOrigin.Begin);
+                    f.Read(block, 0, 512);
+                    Assert.Equal(new byte[] { 0x01, 0x00, 0x00, 0x04, 0x00, 0xA4, 0x00, 0x0C }, new ArraySegment<byte>(block, 32, 8));
+                    Assert.Throws<Exception>(() => pcscWrapperuSDv3.fsi_send(f, 0x01, new byte[477]));
+
+                    // An unbuffered reply frame from source 0x03: mode, big-endian length, payload.
+                    f.Seek(0, SeekOrigin.Begin);
+                    f.Write(new byte[] { 0x03, 0x00, 0x00, 0x03, 0x6A, 0x82, 0x00 }, 0, 7);
+                    Assert.Equal(new byte[] { 0x6A, 0x82, 0x00 }, pcscWrapperuSDv3.fsi_receive(f, 0x03));
+                    // A frame from another source gives nothing.
+                    Assert.Null(pcscWrapperuSDv3.fsi_receive(f, 0x02));
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
+}
