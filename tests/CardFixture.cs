@@ -37,6 +37,10 @@ namespace Tests
             }
         }
 
+        /// <summary>Puts a card with the initial content of card.txt into the reader.</summary>
+        public void FreshCard() =>
+            Card.Insert(new VirtualCard(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "card.txt")));
+
         public void Dispose() => Card.Remove();
     }
 

@@ -10,6 +10,8 @@ namespace Tests
     {
         private readonly pcscWrapperLocal pcsc = new pcscWrapperLocal();
 
+        public PcscTests(CardFixture fixture) => fixture.FreshCard();
+
         [Fact]
         public void LocalReaderSelectsAndReadsThroughPcsc()
         {

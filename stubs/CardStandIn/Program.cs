@@ -11,9 +11,10 @@ namespace CardStandIn
 {
     public class VpcdCard
     {
-        public readonly VirtualCard Card;
+        public VirtualCard Card { get; private set; }
         private readonly TcpClient client;
         private readonly Thread worker;
+        private readonly object cardLock = new object();
 
         /// <summary>Connects to vpcd at host:port and answers it on a background thread.</summary>
         public VpcdCard(string host, int port, string dataFile)
@@ -39,7 +40,7 @@ namespace CardStandIn
                         else if (msg[0] != 0) Card.Reset();
                         continue;
                     }
-                    lock (Card)
+                    lock (cardLock)
                         WriteMessage(s, Card.Process(msg));
                 }
             }
@@ -72,6 +73,13 @@ namespace CardStandIn
             msg[1] = (byte)data.Length;
             Array.Copy(data, 0, msg, 2, data.Length);
             s.Write(msg, 0, msg.Length);
+        }
+
+        /// <summary>Swaps in another card without a reset, e.g. a fresh one from the data file.</summary>
+        public void Insert(VirtualCard card)
+        {
+            lock (cardLock)
+                Card = card;
         }
 
         /// <summary>Takes the card out of the reader.</summary>

@@ -375,8 +375,8 @@ namespace CardStandIn
         }
 
         /// <summary>
-        /// Without data: 9000 when verified, 62C1 for a PIN at its null (transport) value, 63Cx
-        /// with x tries left, 6983 when blocked. With data the PIN is checked.
+        /// Without data: 62C1 for a PIN at its null (transport) value, 63Cx with x tries left,
+        /// 6983 when blocked. With data the PIN is checked.
         /// </summary>
         private byte[] Verify(byte reference, byte[] value)
         {
@@ -384,7 +384,7 @@ namespace CardStandIn
             if (p == null) return SW(0x6A88);
             if (p.Retries == 0) return SW(0x6983);
             if (value.Length == 0)
-                return p.NullPin ? SW(0x62C1) : p.Verified ? SW(0x9000) : Counter(p);
+                return p.NullPin ? SW(0x62C1) : Counter(p);
             if (p.NullPin) return SW(0x6985);
             if (!Check(p, value)) return Counter(p);
             p.Verified = true;
