@@ -1,26 +1,43 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Tests
 {
     /// <summary>
-    /// Answers the next modal form of type T that the code under test opens on this thread: a
-    /// timer of this thread's message loop finds it, fills it and clicks through it.
+    /// Answers the next modal form of type T that the code under test opens, on whatever thread
+    /// it runs: a watcher thread finds the form and runs the answer on the form's own thread.
     /// </summary>
     public static class DialogAnswer
     {
-        public static void Next<T>(Action<T> answer) where T : Form
+        public static void Next<T>(Action<T> answer) where T : Form => Next(f => f is T, f => answer((T)f));
+
+        /// <summary>Types path into the next open or save file dialog and confirms it.</summary>
+        public static void File(string path) => Next(f => f.GetType().FullName.Contains("DialogForm"), f =>
         {
-            Timer t = new Timer { Interval = 50 };
-            t.Tick += (s, e) =>
+            f.Controls.OfType<ComboBox>().Last(c => c.GetType() == typeof(ComboBox)).Text = path;
+            f.Controls.OfType<Button>().First(b => b.Text == "Save" || b.Text == "Open").PerformClick();
+        });
+
+        /// <summary>Hands the next message box to read, then closes it.</summary>
+        public static void MessageBox(Action<Form> read) => Next(f => f.GetType().Name.Contains("MessageBox"), f => { read(f); f.Close(); });
+
+        private static void Next(Func<Form, bool> match, Action<Form> answer)
+        {
+            Thread t = new Thread(() =>
             {
-                T f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible);
-                if (f == null) return;
-                t.Stop();
-                t.Dispose();
-                answer(f);
-            };
+                for (int i = 0; i < 400; i++)
+                {
+                    Thread.Sleep(50);
+                    Form f = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(x => match(x) && x.Visible && x.IsHandleCreated);
+                    if (f != null)
+                    {
+                        f.BeginInvoke(new Action(() => answer(f)));
+                        return;
+                    }
+                }
+            }) { IsBackground = true };
             t.Start();
         }
     }

@@ -179,7 +179,8 @@ namespace Tests
             Assert.Equal(new byte[] { 1, 0, 1 }, t.getSubObject(0x82).Value);
             Assert.Null(t.getSubObject(0x86));
             Assert.Equal(new byte[] { 0x30, 0x81, 0x80 }, TLVObject.generateTLVObject((byte)0x30, new byte[128]).Take(3));
-            Assert.Throws<ArgumentException>(() => new TLVObject(new byte[] { 0x04, 0x05, 0x01 }));
+            Assert.Equal(new byte[] { 0x01 }, new TLVObject(new byte[] { 0x04, 0x05, 0x01 }).Value);
+            Assert.Throws<ArgumentException>(() => new TLVObject(new byte[] { 0x04 }));
         }
 
         [Fact]

@@ -335,7 +335,7 @@ namespace libInterface
 				// Every return inside the try still passes through the finally, so EndTransaction
 				// runs on each path.
 				myCard.BeginTransaction();
-				CardResponse cResponse = myCard.SelectFilePath(sPath, eFileInfo.FileID_only);
+				CardResponse cResponse = myCard.SelectFilePath(sPath, eFileInfo.FileInfo_NONE);
 				if (!cResponse.Success)
 				{
 					return null;
@@ -466,9 +466,8 @@ namespace libInterface
 				if (!cResponse.Success) { return false; }
 				cResponse = myCard.SelectFilebyID(SBConvert.HexStringToByte(FID));
 				if (!cResponse.Success) { return false; }
-				// Only the first 3 bytes are read, which is enough to see the leading SEQUENCE tag
-				// without transferring the whole file.
-				cResponse = myCard.readBinaryFile(3);
+				// The whole file is read: CertOK needs all bytes of the SEQUENCE its header announces.
+				cResponse = myCard.readBinaryFile();
 				if (!cResponse.Success) { return false; }
 
 				return CertOK(cResponse.Response);
@@ -1040,7 +1039,7 @@ namespace libInterface
 					return false;
 				}
 				if (!myCard.SelectApplicationbyAppID(AID).Success) { return false; }
-				CardResponse cResponse = myCard.SelectFilebyID(FIDPublic, eFileInfo.filecontrolparameters);
+				CardResponse cResponse = myCard.SelectFilebyID(FIDPublic, eFileInfo.FileInfo_FCP);
 				if (!cResponse.Success) { return false; }
 				string KeyAlgorithm = "";
 				if (NewCert != null && NewCert.PublicKey != null && NewCert.PublicKey.Oid != null && NewCert.PublicKey.Oid.FriendlyName != null)
@@ -1119,7 +1118,7 @@ namespace libInterface
 					bool b;
 					// Re-selects the certificate file with FCP output to learn its current size.
 					// If the file does not exist, the FCP parse decides whether to go on.
-					cResponse = myCard.SelectFilebyID(FID, eFileInfo.filecontrolparameters);
+					cResponse = myCard.SelectFilebyID(FID, eFileInfo.FileInfo_FCP);
 					if (cResponse == null) { return false; }
 					FCP currentCertFileFCP = myCard.getFCPFromData(cResponse.Response);
 					if (currentCertFileFCP == null) { return false; }
@@ -1134,11 +1133,11 @@ namespace libInterface
 						{
 							// The length is cast to short, so a certificate over 32767 bytes would
 							// wrap.
-							NewCertFileFCP = myCard.createBinaryFCP((short)NewCert.RawData.Length, (ushort)SBConvert.HexStringToInt(FID), 0x00, LifeCycleStatus.Operational_Activated, InternalFileType.TransparentFile, false, false, ACL.Certificate_TCOS3);
+							NewCertFileFCP = myCard.createBinaryFCP((short)NewCert.RawData.Length, (ushort)SBConvert.HexStringToInt(FID), 0x00, LifeCycleStatus.OPERATION_ACTIVATED, InternalFileType.TRANSPARENT, false, false, ACL.Certificate_TCOS3);
 						}
 						else if (myCard.getMajorVersion() == 2)
 						{
-							NewCertFileFCP = myCard.createBinaryFCP((short)NewCert.RawData.Length, (ushort)SBConvert.HexStringToInt(FID), 0x00, LifeCycleStatus.Operational_Activated, InternalFileType.TransparentFile, false, false, ACL.Certificate_TCOS2);
+							NewCertFileFCP = myCard.createBinaryFCP((short)NewCert.RawData.Length, (ushort)SBConvert.HexStringToInt(FID), 0x00, LifeCycleStatus.OPERATION_ACTIVATED, InternalFileType.TRANSPARENT, false, false, ACL.Certificate_TCOS2);
 						}
 						else
 						{
@@ -1252,7 +1251,7 @@ namespace libInterface
 			{
 				bool b;
 				
-				CardResponse cResponse = myCard.SelectFilebyID(FID, eFileInfo.filecontrolparameters);
+				CardResponse cResponse = myCard.SelectFilebyID(FID, eFileInfo.FileInfo_FCP);
 				if (cResponse == null) { return false; }
 				FCP currentCertFileFCP = myCard.getFCPFromData(cResponse.Response);
 				if (currentCertFileFCP == null) { return false; }
@@ -1262,11 +1261,11 @@ namespace libInterface
 					FCP NewCertFileFCP;
 					if (myCard.getMajorVersion() == 3)
 					{
-						NewCertFileFCP = myCard.createBinaryFCP((short)NewCert.RawData.Length, (ushort)SBConvert.HexStringToInt(FID), 0x00, LifeCycleStatus.Operational_Activated, InternalFileType.TransparentFile, false, false, ACL.Certificate_TCOS3);
+						NewCertFileFCP = myCard.createBinaryFCP((short)NewCert.RawData.Length, (ushort)SBConvert.HexStringToInt(FID), 0x00, LifeCycleStatus.OPERATION_ACTIVATED, InternalFileType.TRANSPARENT, false, false, ACL.Certificate_TCOS3);
 					}
 					else if (myCard.getMajorVersion() == 2)
 					{
-						NewCertFileFCP = myCard.createBinaryFCP((short)NewCert.RawData.Length, (ushort)SBConvert.HexStringToInt(FID), 0x00, LifeCycleStatus.Operational_Activated, InternalFileType.TransparentFile, false, false, ACL.Certificate_TCOS2);
+						NewCertFileFCP = myCard.createBinaryFCP((short)NewCert.RawData.Length, (ushort)SBConvert.HexStringToInt(FID), 0x00, LifeCycleStatus.OPERATION_ACTIVATED, InternalFileType.TRANSPARENT, false, false, ACL.Certificate_TCOS2);
 					}
 					else
 					{

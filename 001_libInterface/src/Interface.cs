@@ -87,6 +87,7 @@ namespace libInterface
     public enum ControlCode
     {
         CardRemoved = 0,
+        CardStatusChanged = 1,
         PinEntered = 10,
         PinChange = 11,
         PinLocked = 12,

@@ -849,14 +849,4 @@ namespace libInterface
     
 
     }
-
-    public class OpenSSLManagerLogEventArgs : EventArgs
-    {
-        public String sLogMessage;
-        public OpenSSLManagerLogEventArgs(String LogMessage)
-        {
-            sLogMessage = LogMessage;
-        }
-
-    }
 }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Windows.Forms;
 using System.IO;
-using OpenSSL.CardManager;
 
 namespace libInterface
 {
@@ -15,10 +14,11 @@ namespace libInterface
     public class OpenSSLManagerLogEventArgs : EventArgs
     {
         private string t;
+        public String sLogMessage;
 
         public OpenSSLManagerLogEventArgs(string text)
         {
-            t = text;
+            t = sLogMessage = text;
         }
 
         public string Text { get { return t; } }

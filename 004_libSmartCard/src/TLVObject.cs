@@ -5,7 +5,8 @@ namespace libSmartCard
 {
     /// <summary>
     /// A BER-TLV object: one- or two-byte tag, length in short (up to 127) or long form (81 xx,
-    /// 82 xx xx), and its value; constructed objects give their children by tag.
+    /// 82 xx xx), and its value; constructed objects give their children by tag. A length that
+    /// runs past the data takes what is there, so plain data (a key value) parses without a throw.
     /// </summary>
     public class TLVObject
     {
@@ -19,6 +20,8 @@ namespace libSmartCard
         private TLVObject(byte[] data, int offset)
         {
             int i = offset;
+            if (data == null || data.Length - offset < 2)
+                throw new ArgumentException("no TLV");
             int tag = data[i++];
             if ((tag & 0x1F) == 0x1F)
             {
@@ -31,11 +34,12 @@ namespace libSmartCard
             {
                 int n = len & 0x7F;
                 len = 0;
-                for (int k = 0; k < n; k++)
+                for (int k = 0; k < n && i < data.Length; k++)
                     len = (len << 8) | data[i++];
             }
-            if (i + len > data.Length)
-                throw new ArgumentException("TLV length exceeds data");
+            if (i > data.Length || len < 0)
+                throw new ArgumentException("TLV header exceeds data");
+            len = Math.Min(len, data.Length - i);
             Tag = tag;
             Value = new byte[len];
             Array.Copy(data, i, Value, 0, len);
