@@ -23,19 +23,34 @@ namespace Tests
         /// <summary>Hands the next message box to read, then closes it.</summary>
         public static void MessageBox(Action<Form> read) => Next(f => f.GetType().Name.Contains("MessageBox"), f => { read(f); f.Close(); });
 
+        /// <summary>
+        /// Waits for a matching visible form, then answers it on its own thread, again every
+        /// half second while it stays open (a form can still be setting itself up at first).
+        /// </summary>
         private static void Next(Func<Form, bool> match, Action<Form> answer)
         {
             Thread t = new Thread(() =>
             {
-                for (int i = 0; i < 400; i++)
+                Form f = null;
+                for (int i = 0; i < 400 && f == null; i++)
                 {
                     Thread.Sleep(50);
-                    Form f = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(x => match(x) && x.Visible && x.IsHandleCreated);
-                    if (f != null)
+                    f = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(x => match(x) && x.Visible && x.IsHandleCreated);
+                }
+                for (int i = 0; f != null && i < 40; i++)
+                {
+                    Thread.Sleep(200);
+                    try
                     {
-                        f.BeginInvoke(new Action(() => answer(f)));
+                        if (f.IsDisposed || !(bool)f.Invoke(new Func<bool>(() => f.Visible)))
+                            return;
+                        f.Invoke(new Action(() => answer(f)));
+                    }
+                    catch (Exception)
+                    {
                         return;
                     }
+                    Thread.Sleep(300);
                 }
             }) { IsBackground = true };
             t.Start();

@@ -37,7 +37,7 @@ namespace HBASMC
         private TextBox mtbPin1Check;
         private Label metroLabel2;
         private Label mlPin;
-        private Button mtPuk;
+        private CheckBox mtPuk;
         private Panel metroPanel2;
         private Label metroLabel3;
         private TextBox mtbPin2;
@@ -124,10 +124,9 @@ namespace HBASMC
         /// </summary>
         private void mtPuk_CheckedChanged(object sender, EventArgs e)
         {
-            // Both boxes follow mtPuk.Enabled, not a checked state, so they change only when the
-            // button's Enabled changes.
-            mtbPin2.Enabled = mtPuk.Enabled;
-            mtbPin2Check.Enabled = mtPuk.Enabled;
+            // Both boxes follow the toggle's checked state.
+            mtbPin2.Enabled = mtPuk.Checked;
+            mtbPin2Check.Enabled = mtPuk.Checked;
             mtbPin2.Text = "";
             mtbPin2Check.Text = "";
             checkData();
@@ -147,7 +146,7 @@ namespace HBASMC
                 CardResponse cR = myCard.initPin(bPinID,bNullPin,HelperClass.StringToHexValues(mtbPin1.Text));
                 // The second PIN is set only after initPin succeeds; resetPin uses the new first
                 // PIN as its old value.
-                if(cR.Success&&mtPuk.Enabled)
+                if(cR.Success&&mtPuk.Checked)
                 {
                     cR =myCard.resetPin(bPukID,HelperClass.StringToHexValues(mtbPin1.Text),HelperClass.StringToHexValues(mtbPin2.Text));
                 }
@@ -190,8 +189,8 @@ namespace HBASMC
                 return;
             }
 
-            // The second-PIN checks run only while mtPuk is enabled, with their own length bounds.
-            if (mtPuk.Enabled)
+            // The second-PIN checks run only while mtPuk is checked, with their own length bounds.
+            if (mtPuk.Checked)
             {
                
 
@@ -243,7 +242,7 @@ namespace HBASMC
             this.mtbPin1 = new TextBox();
             this.mtbPin1Check = new TextBox();
             this.metroLabel2 = new Label();
-            this.mtPuk = new Button();
+            this.mtPuk = new CheckBox();
             this.metroPanel2 = new Panel();
             this.metroLabel5 = new Label();
             this.metroLabel3 = new Label();
@@ -305,6 +304,7 @@ namespace HBASMC
             // 
             // mtPuk
             // 
+            this.mtPuk.Appearance = Appearance.Button;
             this.mtPuk.AutoSize = true;
             this.mtPuk.BackColor = System.Drawing.Color.SteelBlue;
             this.mtPuk.ForeColor = System.Drawing.Color.White;
@@ -314,6 +314,7 @@ namespace HBASMC
             this.mtPuk.TabIndex = 9;
             this.mtPuk.Text = "Aus";
             this.mtPuk.UseVisualStyleBackColor = false;
+            this.mtPuk.CheckedChanged += new EventHandler(this.mtPuk_CheckedChanged);
             // 
             // metroPanel2
             // 

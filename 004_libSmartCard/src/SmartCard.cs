@@ -65,7 +65,7 @@ namespace libSmartCard
 
         public int getMajorVersion() => TCOS ? historical[4] : 0;
 
-        private int MinorVersion => TCOS ? historical[5] : 0;
+        public int getMinorVersion() => TCOS ? historical[5] : 0;
 
         public bool IsSignatureCard2 => TCOS && getMajorVersion() == 2;
 
@@ -75,7 +75,7 @@ namespace libSmartCard
             if (!TCOS)
                 return "unknown";
             string type = Encoding.ASCII.GetString(historical, 6, historical.Length - 6);
-            return ("TCOS " + getMajorVersion() + "." + MinorVersion + " " + type).Trim();
+            return ("TCOS " + getMajorVersion() + "." + getMinorVersion() + " " + type).Trim();
         }
 
         public void Disconnect()

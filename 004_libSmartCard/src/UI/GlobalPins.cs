@@ -13,13 +13,16 @@ namespace libSmartCard.UI
         public string Name { get; set; }
         /// <summary>A global PIN lives in the MF and counts for every application.</summary>
         public bool GlobalPin { get; set; }
+        /// <summary>Bounds for a new value of this PIN.</summary>
+        public int MinLength { get; set; } = 6;
+        public int MaxLength { get; set; } = 8;
 
         public byte IDAsByte => Convert.ToByte(ID);
     }
 
     /// <summary>
     /// The card's PINs from a pin configuration file:
-    /// &lt;pins&gt;&lt;pin id="1" aid="D27600014601" name="PIN.CH" global="true"/&gt;...&lt;/pins&gt;
+    /// &lt;pins&gt;&lt;pin id="1" aid="D27600014601" name="PIN.CH" global="true" minlength="6" maxlength="8"/&gt;...&lt;/pins&gt;
     /// </summary>
     public class GlobalPins
     {
@@ -33,13 +36,16 @@ namespace libSmartCard.UI
             doc.Load(configFile);
             foreach (XmlElement e in doc.SelectNodes("/pins/pin"))
             {
-                Pins.Add(new PinInfo
+                PinInfo p = new PinInfo
                 {
                     ID = e.GetAttribute("id"),
                     AID = e.GetAttribute("aid"),
                     Name = e.GetAttribute("name"),
                     GlobalPin = string.Equals(e.GetAttribute("global"), "true", StringComparison.OrdinalIgnoreCase)
-                });
+                };
+                if (e.HasAttribute("minlength")) p.MinLength = Convert.ToInt32(e.GetAttribute("minlength"));
+                if (e.HasAttribute("maxlength")) p.MaxLength = Convert.ToInt32(e.GetAttribute("maxlength"));
+                Pins.Add(p);
             }
         }
 

@@ -61,10 +61,10 @@ namespace libSmartCard.UI
         private void AddRow(string label, TextBox box, string name, ref int y)
         {
             Label l = new Label { Text = label };
-            l.SetBounds(12, y + 3, 150, 20);
+            l.SetBounds(12, y + 3, 190, 20);
             box.Name = name;
             box.UseSystemPasswordChar = true;
-            box.SetBounds(168, y, 180, 22);
+            box.SetBounds(208, y, 140, 22);
             Controls.Add(l);
             Controls.Add(box);
             y += 30;
