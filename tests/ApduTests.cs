@@ -7,6 +7,22 @@ using Xunit;
 
 namespace Tests
 {
+    /// <summary>A data file whose every read gives the next of a series of frames, as the card's file does.</summary>
+    internal class FramedFile : FileStream
+    {
+        private readonly byte[][] frames;
+        private int next;
+
+        public FramedFile(string path, params byte[][] frames) : base(path, FileMode.Open, FileAccess.ReadWrite) => this.frames = frames;
+
+        public override int Read(byte[] array, int offset, int count)
+        {
+            byte[] frame = frames[Math.Min(next++, frames.Length - 1)];
+            Array.Copy(frame, 0, array, offset, Math.Min(count, frame.Length));
+            return Math.Min(count, frame.Length);
+        }
+    }
+
     public class ApduTests
     {
         private static string Hex(byte[] b) => HelperClass.HexValuesToHexString(b);
@@ -72,6 +88,25 @@ namespace Tests
         }
 
         [Fact]
+        public void MicroSdReadersWithoutADrive()
+        {
+            microSdConfiguration c1 = new microSdConfiguration("V1"), c3 = new microSdConfiguration("V3");
+            pcscWrapperuSD v1 = new pcscWrapperuSD(c1);
+            pcscWrapperuSDv3 v3 = new pcscWrapperuSDv3(c3);
+            nuint ctx1 = v1.EstablishContext(), ctx3 = v3.EstablishContext();
+            Assert.Equal(new[] { c1.MyName }, v1.ListReaders(ctx1));
+            Assert.True(v3.ReaderExists(ctx3, c3.MyName));
+            Assert.Null(v1.ListReaders((nuint)7));
+            // No removable FAT drive holds a card here.
+            Assert.True(v1.ReaderEmpty(ctx1, c1.MyName));
+            Assert.False(v3.ReaderValidCard(ctx3, c3.MyName));
+            Assert.Equal(0x8010000CUL, (ulong)v1.Connect(ctx1, c1.MyName));
+            Assert.Equal(0x80100009UL, (ulong)v1.Connect(ctx1, c3.MyName));
+            Assert.Equal(0x80100009UL, (ulong)v3.Connect(ctx3, c1.MyName));
+            Assert.Equal((ulong)SCARD_PROTOCOL.T1, (ulong)v3.GetProtocol());
+        }
+
+        [Fact]
         public void MicroSdV3FramesOnPlainFile()
         {
             string path = Path.GetTempFileName();
@@ -94,6 +129,12 @@ namespace Tests
                     // A frame from another source gives nothing.
                     Assert.Null(pcscWrapperuSDv3.fsi_receive(f, 0x02));
                 }
+                // An answer in two frames: a buffered one, then the last one.
+                byte[] first = new byte[4096], last = new byte[4096];
+                Array.Copy(new byte[] { 0x03, 0x01, 0x00, 0x03, 0x01, 0x02, 0x03 }, first, 7);
+                Array.Copy(new byte[] { 0x03, 0x00, 0x00, 0x02, 0x90, 0x00 }, last, 6);
+                using (FramedFile f = new FramedFile(path, first, last))
+                    Assert.Equal(new byte[] { 0x01, 0x02, 0x03, 0x90, 0x00 }, pcscWrapperuSDv3.fsi_receive(f, 0x03));
             }
             finally
             {

@@ -25,6 +25,9 @@ namespace Tests
                 Assert.True(pcsc.ReaderValidCard(ctx, CardFixture.ReaderName));
 
                 nuint card = pcsc.Connect(ctx, CardFixture.ReaderName);
+                // The virtual reader has no pin pad and no control codes.
+                Assert.Equal(0UL, (ulong)pcsc.getTerminalFeatures(card).pVerifyPinDirect);
+                Assert.Null(pcsc.SCardControl(card, HelperClass.CTL_CODE(0x31, 0xD48, 0, 0), null, 0));
                 pcsc.BeginTransAction(card);
                 RAPDU select = new RAPDU(pcsc.Transmit(card, new APDU(0x00, 0xA4, 0x00, 0x04, new byte[] { 0x2F, 0x02 }, 0).COMMAND, pcsc.GetProtocol()));
                 Assert.True(select.is9000);

@@ -437,19 +437,20 @@ namespace libPCSC.pcscWrapper
                         // Reply frame: byte 0 source, byte 1 mode, bytes 2-3 big-endian length,
                         // payload from byte 4; e.g. 0x01 0x10 gives 272 bytes.
                         int len = bFile[2] * 256 + bFile[3];
-                        // bData is reallocated on each frame, so the result holds only the latest
-                        // frame's payload at offset nData; earlier bytes are not copied over.
+                        // Each frame's payload is appended after the nData bytes gathered so far.
+                        byte[] bPrev = bData;
                         bData = new byte[len + nData];
+                        if (bPrev != null) Array.Copy(bPrev, bData, nData);
                         Array.Copy(bFile, 4, bData, nData, len);
                         if (bFile[1] == 0x01) // Buffered
-                            nData += bData.Length;
+                            nData += len;
                         else
                         {
                             // An unbuffered frame under 508 bytes (512 minus the 4-byte header) is
                             // the last one.
                             if (len < 508) // Unbuffered < must be 512 Bytes  !!!!!
                             return bData;
-                            nData += bData.Length;
+                            nData += len;
                         }
                     } while (true);
                 }
