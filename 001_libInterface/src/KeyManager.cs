@@ -9,7 +9,8 @@ namespace libInterface
         /// <summary>
         /// The stored public key object of file FID (record RNR when given), cut to its TLV
         /// length; with selectApplication the application AID is selected first. Null when it
-        /// cannot be read or the slot is empty.
+        /// cannot be read or the slot is empty. KeyAlgorithm (RSA or ECC) does not change what is
+        /// read: the object is returned as the card holds it.
         /// </summary>
         public static byte[] ReadPublicKeyData(SmartCard myCard, string FID, string KeyAlgorithm, string AID, string RNR, bool selectApplication)
         {
