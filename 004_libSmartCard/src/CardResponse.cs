@@ -24,8 +24,6 @@ namespace libSmartCard
         }
 
         public bool Success => StatusWord == 0x9000;
-
-        public override string ToString() => Function + ": " + StatusWord.ToString("X4") + " " + Info;
     }
 
     /// <summary>

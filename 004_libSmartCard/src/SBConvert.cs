@@ -66,8 +66,6 @@ namespace libSmartCard
         public string AID { get; set; }
         public string Name { get; set; }
 
-        public Applications() { }
-
         public Applications(string AID, string Name)
         {
             this.AID = AID;

@@ -20,7 +20,6 @@ namespace libSmartCard
         protected readonly IpcscWrapper pcsc;
         private readonly nuint hContext;
         private nuint hCard;
-        private readonly byte[] atr;
         private readonly byte[] historical;
         private int transactionDepth;
 
@@ -35,13 +34,8 @@ namespace libSmartCard
             if (hContext == Globals.SCARD_INVALID_HANDLE)
                 throw new pcscException("No PC/SC context");
             hCard = pcsc.Connect(hContext, readerName);
-            atr = ReadATR();
-            historical = HistoricalBytes(atr);
+            historical = HistoricalBytes(ReadATR());
         }
-
-        public SmartCard(string readerName) : this(new pcscWrapperLocal(), readerName) { }
-
-        public byte[] ATR => (byte[])atr.Clone();
 
         /// <summary>True while the card is connected and still in its reader.</summary>
         public bool Connected
@@ -106,15 +100,14 @@ namespace libSmartCard
                 return new byte[0];
             int k = atr[1] & 0x0F;
             int i = 1;
-            byte y = atr[1];
-            while (true)
+            // i moves over the interface bytes each Y nibble announces; bit 0x80 means a TD byte
+            // follows, which has the next Y nibble.
+            for (byte y = atr[1]; ; y = atr[i])
             {
-                int next = i;
                 for (int bit = 0x10; bit <= 0x80; bit <<= 1)
-                    if ((y & bit) != 0) next++;
-                if ((y & 0x80) == 0 || next >= atr.Length) { i = next; break; }
-                i = next;
-                y = atr[i];
+                    if ((y & bit) != 0) i++;
+                if ((y & 0x80) == 0 || i >= atr.Length)
+                    break;
             }
             int start = i + 1;
             if (start + k > atr.Length)

@@ -18,7 +18,6 @@ namespace CardStandIn
         public byte[] Data = new byte[0];
         public List<byte[]> Records = new List<byte[]>();
         public byte LifeCycle = 0x05;
-        public byte[] Fcp;
         public CardFile Parent;
         public List<CardFile> Children = new List<CardFile>();
         public List<Pin> Pins = new List<Pin>();
@@ -298,7 +297,7 @@ namespace CardStandIn
         private byte[] CreateFile(byte[] fcp)
         {
             if (fcp.Length < 2 || fcp[0] != 0x62) return SW(0x6A80);
-            CardFile f = new CardFile { Parent = currentDF, Fcp = fcp, LifeCycle = 0x01 };
+            CardFile f = new CardFile { Parent = currentDF, LifeCycle = 0x01 };
             int size = 0;
             for (int i = 2; i + 1 < fcp.Length && i < 2 + fcp[1];)
             {

@@ -61,17 +61,14 @@ namespace libSmartCard.Types
     }
 
     /// <summary>
-    /// File control parameters (template 62) as the card reports them to SELECT: file size from
-    /// tag 80 (or 81), FID from 83, DF name from 84, life cycle status from 8A.
+    /// File control parameters (template 62) as the card reports them to SELECT, with the file
+    /// size from tag 80 (or 81).
     /// </summary>
     public class FCP
     {
         protected byte[] raw;
 
         public int FileSize { get; protected set; }
-        public ushort FileID { get; protected set; }
-        public byte[] DFName { get; protected set; }
-        public byte LifeCycle { get; protected set; }
 
         protected FCP() { }
 
@@ -82,19 +79,9 @@ namespace libSmartCard.Types
             if (fcp.Tag != 0x62)
                 throw new ArgumentException("no FCP template");
             raw = data;
-            foreach (TLVObject t in fcp.SubObjects)
-            {
-                switch (t.Tag)
-                {
-                    case 0x80:
-                    case 0x81:
-                        if (FileSize == 0) FileSize = SBConvert.HexStringToInt(SBConvert.ByteToHexString(t.Value));
-                        break;
-                    case 0x83: FileID = (ushort)SBConvert.HexStringToInt(SBConvert.ByteToHexString(t.Value)); break;
-                    case 0x84: DFName = t.Value; break;
-                    case 0x8A: LifeCycle = t.Value.Length > 0 ? t.Value[0] : (byte)0; break;
-                }
-            }
+            TLVObject size = fcp.getSubObject(0x80) ?? fcp.getSubObject(0x81);
+            if (size != null)
+                FileSize = SBConvert.HexStringToInt(SBConvert.ByteToHexString(size.Value));
         }
 
         /// <summary>The template as CREATE FILE takes it.</summary>
@@ -155,11 +142,7 @@ namespace libSmartCard.Types
             if (acl != null && acl.Bytes.Length > 0)
                 b.AddRange(TLVObject.generateTLVObject((byte)0xAB, acl.Bytes));
             raw = TLVObject.generateTLVObject((byte)0x62, b.ToArray());
-            FCP parsed = new FCP(raw);
-            FileSize = parsed.FileSize;
-            FileID = parsed.FileID;
-            DFName = parsed.DFName;
-            LifeCycle = parsed.LifeCycle;
+            FileSize = new FCP(raw).FileSize;
         }
     }
 }

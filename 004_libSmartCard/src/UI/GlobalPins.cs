@@ -28,8 +28,6 @@ namespace libSmartCard.UI
     {
         public List<PinInfo> Pins { get; } = new List<PinInfo>();
 
-        public GlobalPins() { }
-
         public GlobalPins(string configFile)
         {
             XmlDocument doc = new XmlDocument();
