@@ -64,7 +64,12 @@ namespace Host
                 root.Nodes.Add(p.Initialize(Card, version) ? p.TopNode : p.DisabledNode);
             }
             root.ExpandAll();
-            Tree.AfterSelect += (s, e) => PlugIns.Find(p => p.NodeSelected(e.Node));
+            Tree.AfterSelect += (s, e) =>
+            {
+                foreach (PlugInBase p in PlugIns)
+                    if (p.NodeSelected(e.Node))
+                        break;
+            };
         }
 
         /// <summary>The first reader holding a card; HBA cards get SmartCard_HBA_Base.</summary>
