@@ -135,6 +135,13 @@ namespace Tests
                 Array.Copy(new byte[] { 0x03, 0x00, 0x00, 0x02, 0x90, 0x00 }, last, 6);
                 using (FramedFile f = new FramedFile(path, first, last))
                     Assert.Equal(new byte[] { 0x01, 0x02, 0x03, 0x90, 0x00 }, pcscWrapperuSDv3.fsi_receive(f, 0x03));
+                // A busy frame between the frames of one answer keeps what was gathered.
+                byte[] buffered = new byte[4096], busy = new byte[4096], end = new byte[4096];
+                Array.Copy(new byte[] { 0x03, 0x01, 0x00, 0x02, 0x11, 0xAA }, buffered, 6);
+                busy[0] = 0x04;
+                Array.Copy(new byte[] { 0x03, 0x00, 0x00, 0x02, 0xBB, 0x33 }, end, 6);
+                using (FramedFile f = new FramedFile(path, buffered, busy, end))
+                    Assert.Equal(new byte[] { 0x11, 0xAA, 0xBB, 0x33 }, pcscWrapperuSDv3.fsi_receive(f, 0x03));
             }
             finally
             {

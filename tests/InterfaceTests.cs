@@ -124,11 +124,14 @@ namespace Tests
         }
 
         [Fact]
-        public void RsaPublicKeyTlvs()
+        public void PublicKeyTlvs()
         {
             RSAKeyData k = new RSAKeyData { m = new byte[] { 0xC1, 0x02 }, pubExponent = new byte[] { 0x01, 0x00, 0x01 } };
             Assert.Equal(SBConvert.HexStringToByte("7F490981 02C10282 03010001".Replace(" ", "")), k.PublicTLV);
             Assert.Equal(SBConvert.HexStringToByte("30090202C10202030100 01".Replace(" ", "")), k.PublicTLVTCOS4);
+            // The ECC public key stands once in 7F49, byte order reversed.
+            ECCKeyData e = new ECCKeyData { publicKey = new byte[] { 0x04, 0x11, 0x22, 0x33, 0x44 } };
+            Assert.Equal(SBConvert.HexStringToByte("7F4905 4433221104".Replace(" ", "")), e.PublicTLV);
         }
     }
 

@@ -114,7 +114,6 @@ namespace libInterface
 
                 // public key is stored in little-ending - wrong - order by libsmartcard - we do this here.
                 bytes.AddRange(publicKey.Reverse<byte>());
-                bytes.AddRange(publicKey.Reverse<byte>());
 
                 // The reversed key bytes are wrapped in the same 0x7F49 tag used for RSA public
                 // keys.

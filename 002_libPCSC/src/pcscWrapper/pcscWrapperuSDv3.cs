@@ -410,11 +410,11 @@ namespace libPCSC.pcscWrapper
             {
                 Thread.Sleep(100);
                 bData = null;
+                int nData = 0;
                 // Up to 500 polls; the inner loop leaves only on a busy marker or by returning.
                 while (nReceiveRetry++ < 500)
                 {
                     bFile = new byte[iSDCardComLength];
-                    int nData = 0;
                     do
                     {
                         long iRead;
