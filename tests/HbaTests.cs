@@ -191,11 +191,17 @@ namespace Tests
             Assert.True(p.NodeSelected(top.Nodes[HBASMCPlugIn.ActivateNode]));
             ucActivateCard a = Assert.IsType<ucActivateCard>(shown);
 
-            // The handed-over activation sets PIN.QES from the null PIN of the key configuration.
+            // The handed-over activation sets PIN.QES from the null PIN of the key configuration
+            // and, switched on, PUK.QES as the second PIN.
             Open(a);
             Get<TextBox>(a, "mtbPin1").Text = Get<TextBox>(a, "mtbPin1Check").Text = "246802";
+            Get<CheckBox>(a, "mtPuk").Checked = true;
+            Get<TextBox>(a, "mtbPin2").Text = Get<TextBox>(a, "mtbPin2Check").Text = "11223344";
             Get<Button>(a, "mtActivate").PerformClick();
             Assert.False(card.getPinStatus(0x81).NullPin);
+            Assert.Equal("", Get<Label>(a, "mlStatus").Text);
+            Assert.Equal(3, card.getPinStatus(0x81).RetryCount);
+            Assert.True(card.resetPin(0x81, Ascii("11223344"), null).Success);
             Assert.IsType<ucManageCard>(shown);
             Assert.Equal(NotifyImages.Info, note.Image);
 

@@ -31,6 +31,7 @@ namespace CardStandIn
         public int Retries;
         public bool NullPin;
         public byte ResetBy;
+        public bool CountsUses;
         public bool Verified;
     }
 
@@ -73,6 +74,7 @@ namespace CardStandIn
                         {
                             if (p[i] == "null") pin.NullPin = true;
                             if (p[i] == "resetby") pin.ResetBy = Hex(p[++i])[0];
+                            if (p[i] == "uses") pin.CountsUses = true;
                         }
                         Find(p[1]).Pins.Add(pin);
                         break;
@@ -417,7 +419,7 @@ namespace CardStandIn
         /// <summary>
         /// P1 00: reset code and new PIN; P1 01: reset code only; P1 02: new PIN and P1 03 no
         /// data, both after the reset code was verified. The reset code is the PIN named by
-        /// ResetBy, whose tries are used up one per use.
+        /// ResetBy; a PUK (CountsUses) uses up one of its tries per use.
         /// </summary>
         private byte[] ResetRetryCounter(byte p1, byte reference, byte[] data)
         {
@@ -439,7 +441,7 @@ namespace CardStandIn
                 if (!puk.Verified) return SW(0x6982);
                 if (p1 == 0x02) newValue = data;
             }
-            puk.Retries = usesLeft;
+            if (puk.CountsUses) puk.Retries = usesLeft;
             if (newValue != null && newValue.Length > 0) { p.Value = newValue; p.NullPin = false; }
             p.Retries = p.MaxRetries;
             return SW(0x9000);
