@@ -210,6 +210,9 @@ namespace Tests
             Assert.Equal(user.RawData, CertificateManager.LoadCert(card, aid, "C010", "2").RawData);
             Assert.True(CertificateManager.writeCertificateToNewRecord(CertCard.Other, card, aid, "C010").Success);
             Assert.Equal(CertCard.Other.RawData, CertificateManager.LoadCert(card, aid, "C010", "3").RawData);
+            // A deletable record slot keeps its other records.
+            Assert.True(CertificateManager.importCertonly(user, Languages.NULL, card, aid, "C010", "2", true));
+            Assert.Equal(CertCard.Other.RawData, CertificateManager.LoadCert(card, aid, "C010", "3").RawData);
             Assert.True(CertificateManager.writeCertificateToExistingRecord(CertCard.Other, card, aid, "C010", "1").Success);
             Assert.True(CertificateManager.DeleteCert(Languages.NULL, card, aid, "C010", "1", true, true));
             Assert.Null(CertificateManager.LoadCert(card, aid, "C010", "1"));

@@ -18,7 +18,10 @@ namespace Tests
         public bool Installed = true;
         public bool Compatible = true;
 
-        public TestPlugIn() : base("TestPlugIn", "pin_enter", "doc.rtf", "nullpin", 5, "img", 1, "PIN.CH", new mL(Languages.German)) { }
+        public TestPlugIn() : this(new mL(Languages.German)) { }
+        public TestPlugIn(mL language) : base("TestPlugIn", "pin_enter", "doc.rtf", "nullpin", 5, "img", 1, "PIN.CH", language) { }
+
+        public int MinMinor { set => MinLibMinor = value; }
 
         public override bool isCompatible() => Compatible;
         public override bool isInstalled() => Installed;
@@ -59,11 +62,14 @@ namespace Tests
         [Fact]
         public void InitialiseNodesAndViews()
         {
-            TestPlugIn p = new TestPlugIn();
+            TestPlugIn p = new TestPlugIn { MinMinor = 2 };
             Assert.False(p.Initialize(null, version));
             version.LibMajorVersion = 0;
             Assert.False(p.Initialize(card, version));
+            // Library 1.0 is older than the 1.2 asked for, 2.0 is newer.
             version.LibMajorVersion = 1;
+            Assert.False(p.Initialize(card, version));
+            version.LibMajorVersion = 2;
             Assert.True(p.Initialize(card, version));
             Assert.True(p.Initialized);
 
@@ -88,6 +94,16 @@ namespace Tests
             new TreeNode("root").Nodes.Add(disabled);
             Assert.True(p.NodeSelected(disabled));
             Assert.Contains("Null PIN", Find<RichTextBox>(shown.Last()).Text);
+            // A language change keeps the text that was set, as there is no file to load again.
+            ((ucDocView)shown.Last()).updateLanguage(Languages.English);
+            Assert.Contains("Null PIN", Find<RichTextBox>(shown.Last()).Text);
+            // A plug-in without language object shows its own texts.
+            TestPlugIn bare = new TestPlugIn(null);
+            bare.UserControlChanged += (s, e) => shown.Add(e.Control);
+            new TreeNode("root").Nodes.Add(bare.DisabledNode);
+            Assert.True(bare.NodeSelected(bare.DisabledNode));
+            Assert.EndsWith("nullpin", Find<RichTextBox>(shown.Last()).Text);
+            shown.RemoveAt(shown.Count - 1);
 
             p.Installed = false;
             Assert.True(p.NodeSelected(top));
@@ -140,6 +156,22 @@ namespace Tests
             Assert.False(p.LoggedIn);
             Assert.False(p.PinEnterIfNeeded());
             Assert.NotNull(text);
+
+            // A PIN missing from the pin table is asked for under the plug-in's own name.
+            p.changePin(0x02, "PUK.CH");
+            DialogAnswer.Next<PinDialog>(d => { text = d.Text; d.Close(); });
+            Assert.False(p.PinEnterIfNeeded());
+            Assert.Equal("PUK.CH eingeben", text);
+            // Without a pin pad the pin-pad dialog closes by itself, also when the login ends
+            // before the dialog is up (most tries here).
+            bool leftOpen = false;
+            version.UsePinPad = true;
+            for (int i = 0; i < 3; i++)
+            {
+                DialogAnswer.Next<PinEnterPinPad>(d => { leftOpen = true; d.Close(); });
+                Assert.False(p.PinEnterIfNeeded());
+            }
+            Assert.False(leftOpen);
         }
     }
 

@@ -1008,9 +1008,14 @@ namespace libInterface
 		public static bool importCertonly(X509Certificate2 NewCert, Languages l, SmartCard myCard, string AID, string FID, string RNR, bool deletable)
 		{
 			myCard.BeginTransaction();
-			bool t = importCertOnly(NewCert, l, myCard, AID, FID, RNR, deletable);
-			myCard.EndTransaction();
-			return t;
+			try
+			{
+				return importCertOnly(NewCert, l, myCard, AID, FID, RNR, deletable);
+			}
+			finally
+			{
+				myCard.EndTransaction();
+			}
 		}
 
 
@@ -1256,7 +1261,9 @@ namespace libInterface
 				FCP currentCertFileFCP = myCard.getFCPFromData(cResponse.Response);
 				if (currentCertFileFCP == null) { return false; }
 				int iActFileSize = currentCertFileFCP.FileSize;
-				if (deletable)
+				// As in importCertEnveloped, only a binary slot is rebuilt; a record slot keeps its
+				// other records.
+				if (deletable && RNR == "")
 				{
 					FCP NewCertFileFCP;
 					if (myCard.getMajorVersion() == 3)

@@ -171,7 +171,7 @@ namespace libInterface
             // Starts a fresh buffer per run, so checkSSL and GetVersion see only this run's text.
             SSLOutput = new StringBuilder("");
 
-            Process SSLProcess = new Process();
+            using Process SSLProcess = new Process();
 
             // Relative paths in arguments and configs resolve against TempPath.
             SSLProcess.StartInfo.WorkingDirectory = TempPath;

@@ -268,7 +268,7 @@ namespace libInterface
     protected void showDeactivated()
     {
       ucDocView doc = new ucDocView(Text + " Plugin", myLanguage);
-      doc.setString("\n" + Description + "\n" + myLanguage.getOrNot(inactive));
+      doc.setString("\n" + Description + "\n" + (myLanguage != null ? myLanguage.getOrNot(inactive) : inactive));
       throwUserControlChanged(this, new UserControlChangedArgs(doc));
     }
 
@@ -397,9 +397,9 @@ namespace libInterface
       {
         myLanguage.Language = v.Language;
       }
-      // Check for min versions requirements
+      // Check for min versions requirements; the minor version counts only within the same major
       if ((v.LibMajorVersion < MinLibMajor) ||
-       (v.LibMinorVersion < MinLibMinor))
+       (v.LibMajorVersion == MinLibMajor && v.LibMinorVersion < MinLibMinor))
       {
         // Version Error
         return false;
@@ -648,14 +648,14 @@ namespace libInterface
         {
           changePin(0x03, "Pin 1");
         }
+        initialized = true;
       }
       catch (Exception)
       {
         initialized = false;
       }
-      // Always returns true once base initialization passed, since the assignment overrides the
-      // value set in the catch.
-      return initialized = true;
+      // A card access that throws above leaves the plug-in uninitialized.
+      return initialized;
     }
 
 
@@ -712,15 +712,16 @@ namespace libInterface
         {
           // Runs off the UI thread so the modal pin-pad dialog can show while the reader waits;
           // PIN length is bounded to 6..20.
-          return UIFunctions.doPinLogin(this.pinID, myInfo.Name, myCard, 6, 20, v.UsePinPad, v.PathToConfig, false);
+          return UIFunctions.doPinLogin(this.pinID, myInfo?.Name ?? pinName, myCard, 6, 20, v.UsePinPad, v.PathToConfig, false);
         }
         );
         if (v.UsePinPad)
         {
-          PinPadDialog = new PinEnterPinPad("Bitte geben Sie die " + myInfo.Name + " ein");
+          PinPadDialog = new PinEnterPinPad("Bitte geben Sie die " + (myInfo?.Name ?? pinName) + " ein");
           // The dialog is closed through BeginInvoke because the continuation runs on a pool
-          // thread, not the thread that owns the form.
-          myTask.ContinueWith((completedTask) =>
+          // thread, not the thread that owns the form; it is attached once the dialog is shown,
+          // so the form's handle exists even when the task has already ended.
+          PinPadDialog.Shown += (sender, e) => myTask.ContinueWith((completedTask) =>
           {
             PinPadDialog.BeginInvoke(new System.Action(() =>
             {

@@ -78,6 +78,8 @@ namespace libInterface
         /// </summary>
         public void setString(string sData)
         {
+            // The text replaces any file, so a language change keeps it.
+            myFile = null;
             webDoc.Visible = false;
             rtbMain.Visible = true;
             rtbMain.Dock = DockStyle.Fill;
@@ -90,6 +92,9 @@ namespace libInterface
         }
         public void LoadFile(string sFileName)
         {
+            // This is kept before loading, even if loading then fails, so updateLanguage can load
+            // the same file again.
+            myFile = sFileName;
 
             if (VersionInformation.Unix)
             {
@@ -118,10 +123,6 @@ namespace libInterface
                 bool isHTML = Path.GetExtension(sFileName).EndsWith("html") || Path.GetExtension(sFileName).EndsWith("htm");
                 try
                 {
-                    // This is kept before loading, even if loading then fails, so updateLanguage
-                    // can load the same file again.
-                    myFile = sFileName;
-                   
                     if (isHTML)
                     {
                         webDoc.Visible = true;
@@ -141,6 +142,10 @@ namespace libInterface
                 }
                 catch (Exception e)
                 {
+                    // The error shows in the text box, even when the browser was chosen.
+                    webDoc.Visible = false;
+                    rtbMain.Visible = true;
+                    rtbMain.Dock = DockStyle.Fill;
                     rtbMain.Text = "Laden der Plugin Beschreibung fehlgeschlagen ...\n";
                     rtbMain.Text += "Datei : " + sFileName + "\n";
                     rtbMain.Text += "Fehler : " + e.Message;
@@ -161,6 +166,8 @@ namespace libInterface
         public override void updateLanguage(Languages l)
         {
             base.updateLanguage(l);
+            // Text given through setString, or no file at all, stays as it is.
+            if (myFile == null) return;
             // Clearing first removes any earlier not-found or error text before the file is loaded
             // again.
             clearData();
