@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using libPCSC;
 using libPCSC.pcscRemote;
 using libPCSC.pcscWrapper;
@@ -70,6 +72,9 @@ namespace Tests
             Assert.Equal(0x42330012UL, (ulong)f.pVerifyPinDirect);
             Assert.Equal(0x42330013UL, (ulong)f.pModifyPinDirect);
             Assert.Equal(0UL, (ulong)f.pVerifyPinStart);
+            // The PIN verify block for the reader is packed, with a 3-byte TeoPrologue.
+            Assert.Equal(5, (int)Marshal.OffsetOf(typeof(CCID_PIN_VERIFY_STRUCTURE), "wPINMaxExtraDigit"));
+            Assert.Equal(15, (int)Marshal.OffsetOf(typeof(CCID_PIN_VERIFY_STRUCTURE), "ulDataLength"));
         }
 
         [Fact]
@@ -104,6 +109,15 @@ namespace Tests
             Assert.Equal(0x80100009UL, (ulong)v1.Connect(ctx1, c3.MyName));
             Assert.Equal(0x80100009UL, (ulong)v3.Connect(ctx3, c1.MyName));
             Assert.Equal((ulong)SCARD_PROTOCOL.T1, (ulong)v3.GetProtocol());
+            // Without a card a command and a reset get no answer.
+            Assert.Null(v3.Transmit(ctx3, new byte[] { 0x00, 0xA4, 0x00, 0x0C }, v3.GetProtocol()));
+            Assert.Null(v3.fsi_reset(ctx3));
+            // A drive used before whose card is gone: its closed stream does not count as kept.
+            FileStream closed = File.OpenRead(typeof(ApduTests).Assembly.Location);
+            closed.Close();
+            typeof(pcscWrapperuSDv3).GetField("myDrive", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(v3, new DriveInfo("/"));
+            typeof(pcscWrapperuSDv3).GetField("myStream", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(v3, closed);
+            Assert.True(v3.ReaderEmpty(ctx3, c3.MyName));
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using libPCSC;
 using libPCSC.pcscRemote;
 using libPCSC.pcscWrapper;
@@ -18,12 +20,18 @@ namespace Tests
         public RemoteTests(CardFixture fixture)
         {
             fixture.FreshCard();
+            int port = FreePort();
+            relay = new Relay(port);
+            config = new remoteConfiguration("test", "127.0.0.1", port.ToString(), "/", LogState.CRAPDU, false);
+        }
+
+        private static int FreePort()
+        {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            relay = new Relay(port);
-            config = new remoteConfiguration("test", "127.0.0.1", port.ToString(), "/", LogState.CRAPDU, false);
+            return port;
         }
 
         public void Dispose() => relay.Stop();
@@ -62,14 +70,53 @@ namespace Tests
                 Assert.Equal("", new remoteWriter(config, id + 100).Command(0, "00A4000C"));
                 Assert.False(new remoteWriter(config, id + 100).Connect());
                 Assert.True(writer.Disconnect());
+                Assert.False(writer.Connected);
                 Assert.True(reader.Disconnect());
                 Assert.False(reader.Connected);
+
+                // Connected again, the reader polls again.
+                remoteWriter next = new remoteWriter(config, reader.Connect());
+                Assert.True(next.Connect());
+                Assert.Equal("9000", next.Command(0, "00A4020C022F02"));
+                Assert.True(reader.Disconnect());
             }
             finally
             {
                 pcsc.Disconnect(card, 0);
                 pcsc.ReleaseContext(ctx);
             }
+        }
+
+        [Fact]
+        public void FailingFetchesArePaced()
+        {
+            // A server that opens the session, then fails every fetch.
+            int port = FreePort(), fetches = 0;
+            HttpListener server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext c = server.GetContext();
+                        bool open = c.Request.QueryString["action"] == "new";
+                        if (!open) Interlocked.Increment(ref fetches);
+                        c.Response.StatusCode = open ? 200 : 500;
+                        c.Response.OutputStream.Write(Encoding.ASCII.GetBytes("ID=1"), 0, open ? 4 : 0);
+                        c.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            remoteReader reader = new remoteReader(new remoteConfiguration("test", "127.0.0.1", port.ToString(), "/", LogState.CRAPDU, false), null);
+            Assert.Equal(1, reader.Connect());
+            Thread.Sleep(1500);
+            reader.Disconnect();
+            server.Close();
+            Assert.InRange(fetches, 1, 3);
         }
     }
 }

@@ -376,10 +376,10 @@ namespace libPCSC
             {
                 // Header is CLA, INS, P1, P2.
                 int len = 4;
-                if (isExtended)
+                if (isExtended && (hasData || RETDATA))
                 {
                     // One leading zero byte marks the extended length fields. It is shared by Lc
-                    // and Le, so it is counted once here.
+                    // and Le, so it is counted once here; a header alone has none.
                     len += 1;
                 }
                 if (hasData)

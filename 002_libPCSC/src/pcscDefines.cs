@@ -237,7 +237,7 @@ namespace libPCSC
 
 	/// <summary>Struct For Verifiying Pins on Reader.</summary>
 	[Serializable]
-	[StructLayout(LayoutKind.Sequential)]
+	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct CCID_PIN_VERIFY_STRUCTURE
 	{
 		public byte bTimeOut;
@@ -246,8 +246,7 @@ namespace libPCSC
 		public byte bmPINBlockString;
 		public byte bmPINLengthFormat;
 		/// <summary>
-		/// Sequential layout with no Pack setting, so the runtime may insert padding before the
-		/// 16-bit fields; any layout that expects packed bytes depends on this.
+		/// Packed, as the reader expects: no padding before the 16-bit fields.
 		/// </summary>
 		public Int16 wPINMaxExtraDigit;
 		public byte bEntryValidationCondition;
@@ -258,7 +257,7 @@ namespace libPCSC
 		/// ByValArray fields marshal as fixed-size inline buffers; arrays of another length than
 		/// SizeConst do not fit the layout.
 		/// </summary>
-		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 36)]
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
 		public byte[] bTeoPrologue;
 		public int ulDataLength;
 		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 256)]

@@ -59,6 +59,8 @@ namespace libPCSC.pcscRemote
                         // The reply is expected to hold the id from its fourth character on; a
                         // parse failure leaves id at -1 and starts no thread.
                         id = Convert.ToInt32(sRet.Substring(3));
+                        // A reader connected again after Disconnect polls again.
+                        stopThread = false;
                         CommandWatch = new Thread(new ThreadStart(watchCommand));
                         CommandWatch.Start();
                         ret = id;
@@ -156,7 +158,10 @@ namespace libPCSC.pcscRemote
                     response.Close();
                 }
                 catch (Exception)
-                { }
+                {
+                    // A failed fetch is followed by the next one after a pause, not at once.
+                    Thread.Sleep(1000);
+                }
             }
         }
     }

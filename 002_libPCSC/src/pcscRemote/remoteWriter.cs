@@ -63,6 +63,7 @@ namespace libPCSC.pcscRemote
                 HttpWebResponse response = (HttpWebResponse)reqClose.GetResponse();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
+                    connected = false;
                     bRet = true;
                 }
                 response.Close();

@@ -133,7 +133,7 @@ namespace libPCSC.pcscWrapper
                     myLogger.Log("Data file found !", LogLevel.Debug);
                     // A drive that is read-only or locked makes OpenWrite throw. locateCard
                     // catches that, so such a drive is skipped.
-                    System.IO.FileStream fData = System.IO.File.OpenWrite(d.Name + fdata);
+                    using System.IO.FileStream fData = System.IO.File.OpenWrite(d.Name + fdata);
                     if (fData != null) myLogger.Log("Data file open write succesful!", LogLevel.Debug);
                     if (fData != null)
                     {
@@ -249,7 +249,7 @@ namespace libPCSC.pcscWrapper
             // The whole block is written in one piece, without the OS cache and straight through
             // to the card. This way the card sees one 512-byte sector write and not a buffered or
             // partial one.
-            System.IO.FileStream fi = new System.IO.FileStream(sFile, System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.Write, 512, FILE_FLAG_NO_BUFFERING | System.IO.FileOptions.WriteThrough);
+            using System.IO.FileStream fi = new System.IO.FileStream(sFile, System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.Write, 512, FILE_FLAG_NO_BUFFERING | System.IO.FileOptions.WriteThrough);
 
             fi.Write(bTemp, 0, bTemp.Length);
             fi.Flush();
@@ -265,7 +265,7 @@ namespace libPCSC.pcscWrapper
 
                 // Reading also skips the cache, so each read gets the card's current sector and
                 // not a cached copy of an earlier reply.
-                System.IO.FileStream fi = new System.IO.FileStream(sFile,
+                using System.IO.FileStream fi = new System.IO.FileStream(sFile,
                           System.IO.FileMode.Open,
                           System.IO.FileAccess.Read,
                           System.IO.FileShare.Read,
@@ -353,9 +353,16 @@ namespace libPCSC.pcscWrapper
         {
             if (this.myDrive != null)
             {
-                if (this.containsFiles(this.myDrive))
+                // A drive that is gone makes the listing throw; the full scan then decides.
+                try
                 {
-                    return true;
+                    if (this.containsFiles(this.myDrive))
+                    {
+                        return true;
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }
             return this.locateCard();

@@ -27,6 +27,7 @@ namespace libPCSC.pcscWrapper
         private const FileOptions FileFlagNoBuffering = (FileOptions)0x20000000;
 
         private object thisLock = new object();
+        private static readonly object echoLock = new object();
         /// <summary>
         /// Fixed handles are static and shared by every instance; callers are checked against these
         /// exact values.
@@ -176,8 +177,13 @@ namespace libPCSC.pcscWrapper
 
             FileStream f = null;
             int nTimeOut = 250;
-            // Locks a fresh object, so calls are not serialised against each other.
-            lock (new object())
+            // Drive names on Linux come without the trailing slash.
+            if (RunningPlatform() != Platform.Windows && !DriveName.EndsWith("/"))
+            {
+                DriveName = DriveName + "/";
+            }
+            // One probe at a time, across all instances, as each rewrites the drive's data file.
+            lock (echoLock)
             {
                 // The old file is removed and written again as 4096 zero bytes, so no stale answer
                 // from an earlier exchange can be read back.
@@ -307,8 +313,9 @@ namespace libPCSC.pcscWrapper
                 {
                     lock (thisLock)
                     {
-                        // A drive together with a kept stream is reused without probing again.
-                        if ((myDrive != null) && (myStream != null))
+                        // A drive together with a kept (still open) stream is reused without probing
+                        // again.
+                        if ((myDrive != null) && (myStream != null) && myStream.CanRead)
                         {
                             return true;
                         }
@@ -842,14 +849,14 @@ namespace libPCSC.pcscWrapper
                 byte[] btest = null;
                 lock (thisLock)
                 {
-                    // Check for existence of Drive letter
-                    if (myDrive == null)
+                    // Check for existence of Drive letter; without a card there is no answer
+                    if (myDrive == null && !locateCard())
                     {
-                        locateCard();
+                        return null;
                     }
 
                     string myDriveName = myDrive.Name;
-                    if (RunningPlatform() == Platform.MacOS)
+                    if (RunningPlatform() != Platform.Windows)
                     {
                         if (!myDriveName.EndsWith("/"))
                         {
@@ -872,8 +879,15 @@ namespace libPCSC.pcscWrapper
                                 FileOptions.WriteThrough | FileFlagNoBuffering);
                     if (myStream != null)
                     {
-                        fsi_send(myStream, 0x01, Command);
-                        btest = fsi_receive(myStream, 0x03);
+                        try
+                        {
+                            fsi_send(myStream, 0x01, Command);
+                            btest = fsi_receive(myStream, 0x03);
+                        }
+                        finally
+                        {
+                            myStream.Close();
+                        }
                         if (btest == null)
                         {
                             myLogger.LogResult(PCSC_RETURN.SCARD_F_INTERNAL_ERROR);
@@ -882,7 +896,6 @@ namespace libPCSC.pcscWrapper
                         {
                             myLogger.LogResult(PCSC_RETURN.SCARD_S_SUCCESS);
                         }
-                        myStream.Close();
                     }
                 }
                 myLogger.LogAPDU(btest, false);
@@ -904,14 +917,14 @@ namespace libPCSC.pcscWrapper
             byte[] btest = null;
             lock (thisLock)
             {
-                // Check for existence of Drive letter
-                if (myDrive == null)
+                // Check for existence of Drive letter; without a card there is no answer
+                if (myDrive == null && !locateCard())
                 {
-                    locateCard();
+                    return null;
                 }
 
                 string myDriveName = myDrive.Name;
-                if (RunningPlatform() == Platform.MacOS)
+                if (RunningPlatform() != Platform.Windows)
                 {
                     if (!myDriveName.EndsWith("/"))
                     {
