@@ -156,6 +156,11 @@ namespace HBASMC
                 {
                     mlStatus.Text = "Beim freischalten der Karte trat ein Fehler auf!";
                 }
+                else
+                {
+                    // A success clears the error of an earlier attempt.
+                    mlStatus.Text = "";
+                }
                 if (Event_OnPinSet != null)
                 {
                     Event_OnPinSet.Invoke();

@@ -89,6 +89,8 @@ public class ucManageCard : UserControl
             if (myCard.GetType() == typeof(SmartCard_HBA_Base))
             {
                 myHBACard = (SmartCard_HBA_Base)myCard;
+                // Emptied, so updateUI reads the number of the card now set.
+                myCardInfo.CardNumber = "";
             }
             updateUI();
         }
@@ -360,7 +362,7 @@ public class ucManageCard : UserControl
         }
         if (!pinStatus.Found)
         {
-            setPinInfo(myLanguage.getOrNot("pin_unlock").Replace("%%%", myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", false)), pinstate.Locked);
+            setPinInfo(myLanguage.getOrNot("pin_unlock").Replace("%%%", myHBACard.getPinName(myCardInfo.CardNumber, myPinID == 129 ? "D27600006601" : "D27600014601", false)), pinstate.Locked);
             button.Enabled = false;
             button.Visible = false;
             button2.Enabled = false;
