@@ -294,31 +294,31 @@ public class ucManageCard : UserControl
             return;
         }
         PinStatus pinStatus = myCard.getPinStatus(myPinID);
-        PinStatus pinStatus2 = myCard.getPinStatus(myPukID);
-        Button button = null;
-        Button button2 = null;
-        Button button3 = null;
+        PinStatus pukStatus = myCard.getPinStatus(myPukID);
+        Button resetButton = null;
+        Button changeButton = null;
+        Button fbzResetButton = null;
         // Only IDs 1 and 129 pick a set of buttons. For any other ID the buttons stay null and the
         // method returns at the check below without touching them.
         if (myPinID == 1)
         {
-            button = bPinReset;
-            button2 = bPinChange;
-            button3 = bPinFBZReset;
+            resetButton = bPinReset;
+            changeButton = bPinChange;
+            fbzResetButton = bPinFBZReset;
             if (pinStatus.NullPin)
             {
                 setPinInfo(myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", false) + ": " + NullPINString, pinstate.Locked);
-                button2.Text = myLanguage.getOrNot("pin_transport").Replace("%%%", myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", false));
+                changeButton.Text = myLanguage.getOrNot("pin_transport").Replace("%%%", myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", false));
                 myPukInfo.Visible = false;
             }
             else
             {
                 myPukInfo.Visible = true;
-                if (pinStatus2.Found)
+                if (pukStatus.Found)
                 {
                     // true selects the PUK name. A PUK count above 1 is OK; 1 or 0 shows the
                     // warning emblem, out of 10.
-                    setPukInfo(myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", true) + ": " + UseCountString + " " + pinStatus2.RetryCount + "/10", (pinStatus2.RetryCount > 1) ? pinstate.OK : pinstate.Warning);
+                    setPukInfo(myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", true) + ": " + UseCountString + " " + pukStatus.RetryCount + "/10", (pukStatus.RetryCount > 1) ? pinstate.OK : pinstate.Warning);
                     myPukInfo.Visible = true;
                 }
                 else
@@ -331,23 +331,23 @@ public class ucManageCard : UserControl
         }
         else if (myPinID == 129)
         {
-            button = bPinReset2;
-            button2 = bPinChange2;
-            // The second tab has no FBZ reset button, so button3 stays null there and every use of
-            // it is guarded.
-            button3 = null;
+            resetButton = bPinReset2;
+            changeButton = bPinChange2;
+            // The second tab has no FBZ reset button, so fbzResetButton stays null there and every
+            // use of it is guarded.
+            fbzResetButton = null;
             if (pinStatus.NullPin)
             {
                 setPinInfo(myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", false) + ": " + NullPINString, pinstate.Locked);
-                button2.Text = myLanguage.getOrNot("pin_transport").Replace("%%%", myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", false));
+                changeButton.Text = myLanguage.getOrNot("pin_transport").Replace("%%%", myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", false));
                 myPukInfo.Visible = false;
             }
             else
             {
-                if (pinStatus2.Found)
+                if (pukStatus.Found)
                 {
                     myPukInfo.Visible = true;
-                    setPukInfo(myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", true) + ": " + UseCountString + " " + pinStatus2.RetryCount + "/10", (pinStatus2.RetryCount > 1) ? pinstate.OK : pinstate.Warning);
+                    setPukInfo(myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", true) + ": " + UseCountString + " " + pukStatus.RetryCount + "/10", (pukStatus.RetryCount > 1) ? pinstate.OK : pinstate.Warning);
                 }
                 else
                 {
@@ -356,17 +356,17 @@ public class ucManageCard : UserControl
                 setPinInfo(myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", false) + ": " + FBZString + " " + pinStatus.RetryCount + "/3", (pinStatus.RetryCount > 1) ? pinstate.OK : pinstate.Warning);
             }
         }
-        if (button2 == null || button == null)
+        if (changeButton == null || resetButton == null)
         {
             return;
         }
         if (!pinStatus.Found)
         {
             setPinInfo(myLanguage.getOrNot("pin_unlock").Replace("%%%", myHBACard.getPinName(myCardInfo.CardNumber, myPinID == 129 ? "D27600006601" : "D27600014601", false)), pinstate.Locked);
-            button.Enabled = false;
-            button.Visible = false;
-            button2.Enabled = false;
-            button2.Visible = false;
+            resetButton.Enabled = false;
+            resetButton.Visible = false;
+            changeButton.Enabled = false;
+            changeButton.Visible = false;
             if (myPinID == 1)
             {
                 bEnterPin.Visible = false;
@@ -378,16 +378,16 @@ public class ucManageCard : UserControl
         }
         else if (pinStatus.NullPin)
         {
-            button2.Enabled = true;
+            changeButton.Enabled = true;
             // This tag sends the next click on this button into the transport activation path of
             // bPinChange_Click.
-            button2.Tag = "NULLPIN";
-            button.Enabled = false;
-            button.Visible = false;
-            if (button3 != null)
+            changeButton.Tag = "NULLPIN";
+            resetButton.Enabled = false;
+            resetButton.Visible = false;
+            if (fbzResetButton != null)
             {
-                button3.Visible = false;
-                button3.Enabled = false;
+                fbzResetButton.Visible = false;
+                fbzResetButton.Enabled = false;
             }
             if (myPinID == 1)
             {
@@ -400,15 +400,15 @@ public class ucManageCard : UserControl
         }
         else if (pinStatus.Locked)
         {
-            button.Enabled = true;
-            button.Visible = true;
-            if (button3 != null)
+            resetButton.Enabled = true;
+            resetButton.Visible = true;
+            if (fbzResetButton != null)
             {
-                button3.Enabled = true;
-                button3.Visible = true;
+                fbzResetButton.Enabled = true;
+                fbzResetButton.Visible = true;
             }
-            button2.Enabled = false;
-            button2.Visible = false;
+            changeButton.Enabled = false;
+            changeButton.Visible = false;
             if (myPinID == 1)
             {
                 bEnterPin.Visible = false;
@@ -420,18 +420,18 @@ public class ucManageCard : UserControl
         }
         else
         {
-            button.Enabled = false;
-            button.Visible = false;
-            button2.Enabled = true;
+            resetButton.Enabled = false;
+            resetButton.Visible = false;
+            changeButton.Enabled = true;
             // The tag is cleared so that, once activated, the button performs a normal change.
-            button2.Tag = null;
-            button2.Visible = true;
+            changeButton.Tag = null;
+            changeButton.Visible = true;
             bEnterPin.Visible = false;
             bPinEnter2.Visible = false;
-            if (button3 != null)
+            if (fbzResetButton != null)
             {
-                button3.Enabled = false;
-                button3.Visible = false;
+                fbzResetButton.Enabled = false;
+                fbzResetButton.Visible = false;
             }
         }
     }
@@ -483,28 +483,28 @@ public class ucManageCard : UserControl
             }
             else if (result != UIFunctions.LoginReturn.Exit)
             {
-                string text = "";
+                string reason = "";
                 switch (result)
                 {
                     case UIFunctions.LoginReturn.OK:
                         break;
                     case UIFunctions.LoginReturn.WrongPin:
-                        text = myLanguage.get("WrongTry");
+                        reason = myLanguage.get("WrongTry");
                         break;
                     case UIFunctions.LoginReturn.PinLocked:
-                        text = myLanguage.get("locked");
+                        reason = myLanguage.get("locked");
                         break;
                     case UIFunctions.LoginReturn.CardRemoved:
-                        text = myLanguage.get("CardRemoved");
+                        reason = myLanguage.get("CardRemoved");
                         break;
                     case UIFunctions.LoginReturn.IDP_Connection_Error:
-                        text = myLanguage.get("ConnError");
+                        reason = myLanguage.get("ConnError");
                         break;
                     case UIFunctions.LoginReturn.PinVerifyError:
-                        text = myLanguage.get("PinVerifyError");
+                        reason = myLanguage.get("PinVerifyError");
                         break;
                 }
-                MessageBox.Show("Aktivierung der Pin ist fehlgeschlagen. " + Environment.NewLine + text, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("Aktivierung der Pin ist fehlgeschlagen. " + Environment.NewLine + reason, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }
         else
@@ -524,28 +524,28 @@ public class ucManageCard : UserControl
             }
             else if (changeResult.Item1 != UIFunctions.LoginReturn.Exit)
             {
-                string text2 = "";
+                string reason = "";
                 switch (changeResult.Item1)
                 {
                     case UIFunctions.LoginReturn.OK:
                         break;
                     case UIFunctions.LoginReturn.WrongPin:
-                        text2 = myLanguage.get("WrongTry");
+                        reason = myLanguage.get("WrongTry");
                         break;
                     case UIFunctions.LoginReturn.PinLocked:
-                        text2 = myLanguage.get("locked");
+                        reason = myLanguage.get("locked");
                         break;
                     case UIFunctions.LoginReturn.CardRemoved:
-                        text2 = myLanguage.get("CardRemoved");
+                        reason = myLanguage.get("CardRemoved");
                         break;
                     case UIFunctions.LoginReturn.IDP_Connection_Error:
-                        text2 = myLanguage.get("ConnError");
+                        reason = myLanguage.get("ConnError");
                         break;
                     case UIFunctions.LoginReturn.PinVerifyError:
-                        text2 = myLanguage.get("PinVerifyError");
+                        reason = myLanguage.get("PinVerifyError");
                         break;
                 }
-                MessageBox.Show("Ändern der Pin ist fehlgeschlagen. " + Environment.NewLine + text2, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("Ändern der Pin ist fehlgeschlagen. " + Environment.NewLine + reason, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }
         // Runs after every outcome so the retry counters and button states reflect the card.
@@ -554,47 +554,47 @@ public class ucManageCard : UserControl
 
     private void bPinReset_Click(object sender, EventArgs e)
     {
-        UIFunctions.LoginReturn item = UIFunctions.LoginReturn.Exit;
-        // Only bPinFBZReset carries the "FBZ" tag among this handler's buttons, so the flag is
+        UIFunctions.LoginReturn resetResult = UIFunctions.LoginReturn.Exit;
+        // Only bPinFBZReset carries the "FBZ" tag among this handler's buttons, so fbzReset is
         // false for the two unlock buttons.
-        bool flag = ((Button)sender).Tag != null && ((Button)sender).Tag.ToString() == "FBZ";
+        bool fbzReset = ((Button)sender).Tag != null && ((Button)sender).Tag.ToString() == "FBZ";
         if (myPinID == 1)
         {
-            item = UIFunctions.doPinResetHBA(myPinID, myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", false), myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", true), myCard, 6, 8, 6, 8, false, null, true, flag, "D27600014601").Item1;
+            resetResult = UIFunctions.doPinResetHBA(myPinID, myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", false), myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", true), myCard, 6, 8, 6, 8, false, null, true, fbzReset, "D27600014601").Item1;
         }
         else if (myPinID == 129)
         {
-            item = UIFunctions.doPinResetHBA(myPinID, myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", false), myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", true), myCard, 6, 8, 6, 8, false, null, true, flag, "D27600006601").Item1;
+            resetResult = UIFunctions.doPinResetHBA(myPinID, myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", false), myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", true), myCard, 6, 8, 6, 8, false, null, true, fbzReset, "D27600006601").Item1;
         }
-        // item stays Exit for IDs other than 1 and 129, so no message is shown then.
-        if (item == UIFunctions.LoginReturn.OK)
+        // resetResult stays Exit for IDs other than 1 and 129, so no message is shown then.
+        if (resetResult == UIFunctions.LoginReturn.OK)
         {
             MessageBox.Show("Freischalten der Pin wurde durchgeführt.", "Erfolgreich", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
-        else if (item != UIFunctions.LoginReturn.Exit)
+        else if (resetResult != UIFunctions.LoginReturn.Exit)
         {
-            string empty = string.Empty;
-            switch (item)
+            string reason = string.Empty;
+            switch (resetResult)
             {
                 case UIFunctions.LoginReturn.OK:
                     break;
                 case UIFunctions.LoginReturn.WrongPin:
-                    empty = myLanguage.get("WrongTry");
+                    reason = myLanguage.get("WrongTry");
                     break;
                 case UIFunctions.LoginReturn.PinLocked:
-                    empty = myLanguage.get("locked");
+                    reason = myLanguage.get("locked");
                     break;
                 case UIFunctions.LoginReturn.CardRemoved:
-                    empty = myLanguage.get("CardRemoved");
+                    reason = myLanguage.get("CardRemoved");
                     break;
                 case UIFunctions.LoginReturn.IDP_Connection_Error:
-                    empty = myLanguage.get("ConnError");
+                    reason = myLanguage.get("ConnError");
                     break;
                 case UIFunctions.LoginReturn.PinVerifyError:
-                    empty = myLanguage.get("PinVerifyError");
+                    reason = myLanguage.get("PinVerifyError");
                     break;
             }
-            MessageBox.Show("Freischalten der Pin ist fehlgeschlagen. Der Grund war:" + Environment.NewLine + empty, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            MessageBox.Show("Freischalten der Pin ist fehlgeschlagen. Der Grund war:" + Environment.NewLine + reason, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
         }
         updateUI();
     }
@@ -622,16 +622,16 @@ public class ucManageCard : UserControl
     {
         // Unlike the other handlers, every non-OK result shows the failure message here, including
         // Exit and the case where no ID matched.
-        UIFunctions.LoginReturn item = UIFunctions.LoginReturn.Exit;
+        UIFunctions.LoginReturn loginResult = UIFunctions.LoginReturn.Exit;
         if (myPinID == 1)
         {
-            item = UIFunctions.doPinLogin(myPinID, myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", false), myCard, 6, 8, null, true).Item1;
+            loginResult = UIFunctions.doPinLogin(myPinID, myHBACard.getPinName(myCardInfo.CardNumber, "D27600014601", false), myCard, 6, 8, null, true).Item1;
         }
         else if (myPinID == 129)
         {
-            item = UIFunctions.doPinLogin(myPinID, myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", false), myCard, 6, 8, null, true).Item1;
+            loginResult = UIFunctions.doPinLogin(myPinID, myHBACard.getPinName(myCardInfo.CardNumber, "D27600006601", false), myCard, 6, 8, null, true).Item1;
         }
-        if (item == UIFunctions.LoginReturn.OK)
+        if (loginResult == UIFunctions.LoginReturn.OK)
         {
             MessageBox.Show("Login mit Pin wurde durchgeführt.", "Erfolgreich", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
