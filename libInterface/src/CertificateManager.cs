@@ -1055,27 +1055,27 @@ namespace libInterface
 				}
 
 
-				byte[] xyzzPublicKey;
+				byte[] cardPublicKey;
 				if (KINFO != null)
-					xyzzPublicKey = KeyManager.getPublicKeyData(myCard, KINFO, false);
+					cardPublicKey = KeyManager.getPublicKeyData(myCard, KINFO, false);
 				else
-					xyzzPublicKey = KeyManager.ReadPublicKeyData(myCard, FIDPublic, KeyAlgorithm, AID, RNR, true);
+					cardPublicKey = KeyManager.ReadPublicKeyData(myCard, FIDPublic, KeyAlgorithm, AID, RNR, true);
 
 
 				if (KeyAlgorithm == KeyInfo.ECC || KeyAlgorithm == "")
 				{
-					if (xyzzPublicKey != null)
+					if (cardPublicKey != null)
 					{
-						TLVObject xyzz = new TLVObject(xyzzPublicKey);
-						if (xyzz != null)
+						TLVObject keyTLV = new TLVObject(cardPublicKey);
+						if (keyTLV != null)
 						{
 							// For ECC or an unknown algorithm, the key value is taken from the
 							// child with tag 0x86 when present; otherwise the whole TLV data is
 							// kept.
-							xyzz = xyzz.getSubObject(0x86);
-							if (xyzz != null)
+							keyTLV = keyTLV.getSubObject(0x86);
+							if (keyTLV != null)
 							{
-								xyzzPublicKey = xyzz.Value;
+								cardPublicKey = keyTLV.Value;
 							}
 						}
 					}
@@ -1084,10 +1084,10 @@ namespace libInterface
 				{
 					// For other algorithms the key value is the child with tag 0x81. A null key
 					// read throws here, and the catch turns it into false.
-					TLVObject xyzz = new TLVObject(xyzzPublicKey);
-					if (xyzz.getSubObject(0x81) != null)
+					TLVObject keyTLV = new TLVObject(cardPublicKey);
+					if (keyTLV.getSubObject(0x81) != null)
 					{
-						xyzzPublicKey = xyzz.getSubObject(0x81).Value;
+						cardPublicKey = keyTLV.getSubObject(0x81).Value;
 					}
 				}
 
@@ -1098,7 +1098,7 @@ namespace libInterface
 					certpublickey = NewCert.PublicKey.EncodedKeyValue.RawData;
 				}
 
-				if (xyzzPublicKey == null || certpublickey == null)
+				if (cardPublicKey == null || certpublickey == null)
 				{
 					return false;
 				}
@@ -1113,7 +1113,7 @@ namespace libInterface
 
 				// Containment rather than equality, because the certificate's encoded key wraps
 				// the raw value read from the card.
-				if (!CertHelper.ContainsByteArray(certpublickey, xyzzPublicKey))
+				if (!CertHelper.ContainsByteArray(certpublickey, cardPublicKey))
 				{
 					answer = (MessageBox.Show(sCaption, sInfo, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes);
 				}
