@@ -1,8 +1,4 @@
 using System;
-using System.CodeDom;
-using System.Diagnostics;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace libPCSC.pcscWrapper
 {
@@ -229,7 +225,7 @@ namespace libPCSC.pcscWrapper
             if (bData == null)
             {
                 myLogger.Log("Write block failed: No data", LogLevel.Debug);
-                dwRC = (nuint)0x80100003; // SCARD_E_INVALID_HANDLE
+                dwRC = (nuint)PCSC_RETURN.SCARD_E_INVALID_HANDLE;
                 return dwRC;
             }
 
@@ -238,7 +234,7 @@ namespace libPCSC.pcscWrapper
             if ((bData.Length < 1) || (bData.Length > BLOCK_SIZE))
             {
                 myLogger.Log("Write block failed: data öen invalid", LogLevel.Debug);
-                dwRC = (nuint)0x80100003; // SCARD_E_INVALID_HANDLE
+                dwRC = (nuint)PCSC_RETURN.SCARD_E_INVALID_HANDLE;
                 return dwRC;
             }
 
@@ -329,7 +325,7 @@ namespace libPCSC.pcscWrapper
                     }
                     else if (bTemp[0] != 1)
                     {
-                        return (nuint)0x80100001; // SCARD_F_INTERNAL_ERROR
+                        return (nuint)PCSC_RETURN.SCARD_F_INTERNAL_ERROR;
                     }
                 }
                 else
@@ -337,12 +333,12 @@ namespace libPCSC.pcscWrapper
                     // cardresponse failed ...
 
                     myLogger.Log("cardresponse failed: read block no result", LogLevel.Debug);
-                    return (nuint)0x80100001; // SCARD_F_INTERNAL_ERROR
+                    return (nuint)PCSC_RETURN.SCARD_F_INTERNAL_ERROR;
                 }
                 iCounter++;
             }
             myLogger.Log("cardresponse failed", LogLevel.Debug);
-            return (nuint)0x80100001; // SCARD_F_INTERNAL_ERROR
+            return (nuint)PCSC_RETURN.SCARD_F_INTERNAL_ERROR;
         }
 
         /// <summary>
@@ -523,8 +519,8 @@ namespace libPCSC.pcscWrapper
 
             // These defaults are overwritten on every path that returns r, so they never reach the
             // caller.
-            r[0].OldState = 0x00000122; // SCARD_STATE_INUSE + SCARD_STATE_PRESENT + SCARD_STATE_CHANGED
-            r[0].NewState = 0x00000010; // SCARD_STATE_EMPTY
+            r[0].OldState = (uint)(CardState.INUSE | CardState.PRESENT | CardState.CHANGED);
+            r[0].NewState = (uint)CardState.EMPTY;
 
             // Simple poll .....
 
@@ -537,8 +533,8 @@ namespace libPCSC.pcscWrapper
                     // remembered last.
                     if ((!System.IO.File.Exists(this.DataFile)) || (!System.IO.File.Exists(this.StatusFile)))
                     {
-                        r[0].OldState = 0x00000122; // SCARD_STATE_INUSE + SCARD_STATE_PRESENT + SCARD_STATE_CHANGED
-                        r[0].NewState = 0x00000010; // SCARD_STATE_EMPTY
+                        r[0].OldState = (uint)(CardState.INUSE | CardState.PRESENT | CardState.CHANGED);
+                        r[0].NewState = (uint)CardState.EMPTY;
                         return r;
                     }
                     System.Threading.Thread.Sleep(100);
@@ -551,8 +547,8 @@ namespace libPCSC.pcscWrapper
                 {
                     if (this.locateCard())
                     {
-                        r[0].OldState = 0x00000010; // SCARD_STATE_EMPTY
-                        r[0].NewState = 0x00000122; // SCARD_STATE_INUSE + SCARD_STATE_PRESENT + SCARD_STATE_CHANGED
+                        r[0].OldState = (uint)CardState.EMPTY;
+                        r[0].NewState = (uint)(CardState.INUSE | CardState.PRESENT | CardState.CHANGED);
                         return r;
                     }
                     System.Threading.Thread.Sleep(100);
@@ -594,11 +590,11 @@ namespace libPCSC.pcscWrapper
                     uint dwState;
                     if (this.updateCard())
                     {
-                        dwState = 0x00000122; // SCARD_STATE_INUSE + SCARD_STATE_PRESENT + SCARD_STATE_CHANGED
+                        dwState = (uint)(CardState.INUSE | CardState.PRESENT | CardState.CHANGED);
                     }
                     else
                     {
-                        dwState = 0x00000010; // SCARD_STATE_EMPTY
+                        dwState = (uint)CardState.EMPTY;
                     }
                     rs.dwCurrentState = rs.dwEventState = dwState;
 
@@ -619,22 +615,16 @@ namespace libPCSC.pcscWrapper
                 READERSTATE32 rs = new READERSTATE32();
                 if ((hContext == myContextHandle) && (sReader == this.myConfig.MyName))
                 {
-                    int stateSetter;
+                    uint dwState;
                     if (this.updateCard())
                     {
-                        stateSetter = 0x00000122; // SCARD_STATE_INUSE + SCARD_STATE_PRESENT + SCARD_STATE_CHANGED
-
+                        dwState = (uint)(CardState.INUSE | CardState.PRESENT | CardState.CHANGED);
                     }
                     else
                     {
-                        stateSetter = 0x00000010; // SCARD_STATE_EMPTY
- 
+                        dwState = (uint)CardState.EMPTY;
                     }
-                    uint dwState = (uint)stateSetter;
-
-
-                    rs.dwEventState = (uint)stateSetter;
-                    rs.dwCurrentState = dwState;
+                    rs.dwCurrentState = rs.dwEventState = dwState;
 
                     rs.szReader = myConfig.MyName;
                     rs.rgbAtr = myConfig.MyATR;
@@ -679,7 +669,7 @@ namespace libPCSC.pcscWrapper
                 }
                 else
                 {
-                    return (nuint)0x8010000C; // SCARD_E_NO_SMARTCARD
+                    return (nuint)PCSC_RETURN.SCARD_E_NO_SMARTCARD;
                 }
             }
             else
@@ -729,7 +719,7 @@ namespace libPCSC.pcscWrapper
             }
             else
             {
-                return (nuint)0x8010000D; // SCARD_E_UNKNOWN_CARD
+                return (nuint)PCSC_RETURN.SCARD_E_UNKNOWN_CARD;
                 // pcscWrapperuSD only supports 1 connection at the time
             }
         }
@@ -798,7 +788,7 @@ namespace libPCSC.pcscWrapper
 
             Array.Copy(Command, 0, bTemp, 2, Command.Length);
 
-            nuint dwRC = (nuint)0x80100013; // SCARD_F_COMM_ERROR
+            nuint dwRC = (nuint)PCSC_RETURN.SCARD_F_COMM_ERROR;
 
             myLogger.Log("Transmit[0] -> write", LogLevel.Debug);
 

@@ -191,15 +191,15 @@ namespace libPCSC.pcscWrapper
                 {
                     System.IO.File.Delete(DriveName + fdata);
                 }
-                Byte[] bDAta = new Byte[iSDCardComLength];
+                Byte[] bZeros = new Byte[iSDCardComLength];
                 for (int i = 0; i < iSDCardComLength; i++)
                 {
-                    bDAta[i] = 0;
+                    bZeros[i] = 0;
                 }
                 FileStream fWrite = new FileStream(@DriveName + fdata,
                                         FileMode.OpenOrCreate,
                                         FileAccess.ReadWrite);
-                fWrite.Write(bDAta, 0, bDAta.Length);
+                fWrite.Write(bZeros, 0, bZeros.Length);
                 fWrite.Close();
                 // Gives the card a second to see the new file before the first unbuffered open.
                 Thread.Sleep(1000);
@@ -240,10 +240,9 @@ namespace libPCSC.pcscWrapper
                     // Success needs only a non-null answer; an empty array from the last try still
                     // counts as found.
                     if (bResult != null)
-                        if (bResult != null)
-                        {
-                            return true;
-                        }
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
@@ -395,13 +394,11 @@ namespace libPCSC.pcscWrapper
             bHeader[32] = dest;
             bHeader[33] = 0x00;
             // Length is stored big-endian; a 5-byte payload gives bytes 34-35 = 0x00 0x05.
-            bHeader[34] = HelperClass.HiByte((short)bData.Length);
-            bHeader[35] = HelperClass.LoByte((short)bData.Length);
+            bHeader[34] = HelperClass.HiByte(bData.Length);
+            bHeader[35] = HelperClass.LoByte(bData.Length);
             Array.Copy(bHeader, bFile, bHeader.Length);
             Array.Copy(bData, 0, bFile, bHeader.Length, bData.Length);
             f.Seek(0, SeekOrigin.Begin);
-            string hex = HelperClass.HexValuesToHexString(bFile);
-
             f.Write(bFile, 0, bFile.Length);
             f.Flush();
             return 0;
@@ -603,8 +600,8 @@ namespace libPCSC.pcscWrapper
             readerChange[] RC = new readerChange[1];
             RC[0] = new readerChange();
             RC[0].Reader = myConfig.MyName;
-            RC[0].OldState = 0x00000122;
-            RC[0].NewState = 0x000010;
+            RC[0].OldState = (uint)(CardState.INUSE | CardState.PRESENT | CardState.CHANGED);
+            RC[0].NewState = (uint)CardState.EMPTY;
 
             // The removable drive name list is the snapshot; only a change in it triggers a new
             // search.
@@ -616,8 +613,8 @@ namespace libPCSC.pcscWrapper
                     // Lock until someone ejects the SD-TCOS card
                     if (!File.Exists(DataFile))
                     {
-                        RC[0].OldState = 0x00000122;
-                        RC[0].NewState = 0x000010;
+                        RC[0].OldState = (uint)(CardState.INUSE | CardState.PRESENT | CardState.CHANGED);
+                        RC[0].NewState = (uint)CardState.EMPTY;
                         return RC;
                     }
                     else
@@ -634,8 +631,8 @@ namespace libPCSC.pcscWrapper
                         // Something changed or we restart polling
                         if (locateCard())
                         {
-                            RC[0].OldState = 0x000010;
-                            RC[0].NewState = 0x00000122;
+                            RC[0].OldState = (uint)CardState.EMPTY;
+                            RC[0].NewState = (uint)(CardState.INUSE | CardState.PRESENT | CardState.CHANGED);
                             // We found SD-TCOS, return
                             return RC;
                         }
@@ -656,9 +653,8 @@ namespace libPCSC.pcscWrapper
                 READERSTATE64 myState = new READERSTATE64();
                 if ((hContext == myContextHandle) && (sReader == myConfig.MyName))
                 {
-                    // 0x122 reports a card present, 0x10 an empty reader; a context or name
-                    // mismatch returns a default state.
-                    myState.dwCurrentState = myState.dwEventState = (uint)(updateCard() ? 0x00000122 : 0x00000010);
+                    // A context or name mismatch returns a default state.
+                    myState.dwCurrentState = myState.dwEventState = updateCard() ? (uint)(CardState.INUSE | CardState.PRESENT | CardState.CHANGED) : (uint)CardState.EMPTY;
                     myState.szReader = myConfig.MyName;
                     myState.rgbAtr = myConfig.MyATR;
                     myState.cbAtr = (uint)myState.rgbAtr.Length;
@@ -674,10 +670,7 @@ namespace libPCSC.pcscWrapper
                 READERSTATE32 myState = new READERSTATE32();
                 if ((hContext == myContextHandle) && (sReader == myConfig.MyName))
                 {
-                    int eventState = updateCard() ? 0x00000122 : 0x00000010;
-                    uint currentState = (uint)eventState;
-                    myState.dwEventState = (uint)eventState;
-                    myState.dwCurrentState = currentState;
+                    myState.dwCurrentState = myState.dwEventState = updateCard() ? (uint)(CardState.INUSE | CardState.PRESENT | CardState.CHANGED) : (uint)CardState.EMPTY;
                     myState.szReader = myConfig.MyName;
                     myState.rgbAtr = myConfig.MyATR;
                     myState.cbAtr = (uint)myState.rgbAtr.Length;
@@ -699,17 +692,17 @@ namespace libPCSC.pcscWrapper
             {
                 if (updateCard())
                 {
-                    byte[] btest = fsi_reset(hContext);
+                    fsi_reset(hContext);
                     return myCardHandle;
                 }
                 else
                 {
-                    return (UIntPtr)0x8010000C;
+                    return (UIntPtr)PCSC_RETURN.SCARD_E_NO_SMARTCARD;
                 }
             }
             else
             {
-                return (UIntPtr)0x80100009;
+                return (UIntPtr)PCSC_RETURN.SCARD_E_UNKNOWN_READER;
             }
         }
         public UIntPtr Connect(UIntPtr hContext, string sReader, UIntPtr dwShareMode, ref UIntPtr dwProtocol)
@@ -724,7 +717,7 @@ namespace libPCSC.pcscWrapper
             }
             else
             {
-                return (UIntPtr)0x8010000D;
+                return (UIntPtr)PCSC_RETURN.SCARD_E_UNKNOWN_CARD;
             }
         }
 
@@ -846,7 +839,7 @@ namespace libPCSC.pcscWrapper
             }
             else
             {
-                byte[] btest = null;
+                byte[] bAnswer = null;
                 lock (thisLock)
                 {
                     // Check for existence of Drive letter; without a card there is no answer
@@ -864,11 +857,6 @@ namespace libPCSC.pcscWrapper
                         }
                     }
 
-                    Byte[] bDAta = new Byte[iSDCardComLength];
-                    for (int i = 0; i < iSDCardComLength; i++)
-                    {
-                        bDAta[i] = 0;
-                    }
                     // The file is opened fresh for each command and closed afterwards, so myStream
                     // is not kept between calls.
                     myStream = new FileStream(@myDriveName + fdata,
@@ -882,13 +870,13 @@ namespace libPCSC.pcscWrapper
                         try
                         {
                             fsi_send(myStream, 0x01, Command);
-                            btest = fsi_receive(myStream, 0x03);
+                            bAnswer = fsi_receive(myStream, 0x03);
                         }
                         finally
                         {
                             myStream.Close();
                         }
-                        if (btest == null)
+                        if (bAnswer == null)
                         {
                             myLogger.LogResult(PCSC_RETURN.SCARD_F_INTERNAL_ERROR);
                         }
@@ -898,8 +886,8 @@ namespace libPCSC.pcscWrapper
                         }
                     }
                 }
-                myLogger.LogAPDU(btest, false);
-                return btest;
+                myLogger.LogAPDU(bAnswer, false);
+                return bAnswer;
             }
         }
 
@@ -914,7 +902,7 @@ namespace libPCSC.pcscWrapper
             myLogger.LogAsHex("CardHandle : ", hCard, LogLevel.Debug);
             myLogger.Log("Data : ", Command, LogLevel.Debug);
 
-            byte[] btest = null;
+            byte[] bAnswer = null;
             lock (thisLock)
             {
                 // Check for existence of Drive letter; without a card there is no answer
@@ -936,12 +924,12 @@ namespace libPCSC.pcscWrapper
                 {
                     System.IO.File.Delete(myDriveName + fdata);
                 }
-                Byte[] bDAta = new Byte[iSDCardComLength];
+                Byte[] bZeros = new Byte[iSDCardComLength];
                 for (int i = 0; i < iSDCardComLength; i++)
                 {
-                    bDAta[i] = 0;
+                    bZeros[i] = 0;
                 }
-                System.IO.File.WriteAllBytes(@myDriveName + fdata, bDAta);
+                System.IO.File.WriteAllBytes(@myDriveName + fdata, bZeros);
                 myStream = new FileStream(@myDriveName + fdata,
                                 FileMode.OpenOrCreate,
                                 FileAccess.ReadWrite,
@@ -951,8 +939,8 @@ namespace libPCSC.pcscWrapper
                 if (myStream != null)
                 {
                     fsi_send(myStream, 0x00, Command);
-                    btest = fsi_receive(myStream, 0x02);
-                    if (btest == null)
+                    bAnswer = fsi_receive(myStream, 0x02);
+                    if (bAnswer == null)
                     {
                         myLogger.LogResult(PCSC_RETURN.SCARD_F_INTERNAL_ERROR);
                     }
@@ -963,7 +951,7 @@ namespace libPCSC.pcscWrapper
                     myStream.Close();
                 }
             }
-            return btest;
+            return bAnswer;
         }
 
 
