@@ -19,7 +19,7 @@ namespace libPCSC.pcscWrapper
         /// Shared by all instances because it is static; Connect overwrites it with the protocol
         /// the card actually negotiated, so later calls see the last successful connection's value.
         /// </summary>
-        private static nuint Protocol = (nuint)3;
+        private static nuint Protocol = (nuint)Protocols.SCARD_PROTOCOL_Tx;
 
         private pcscLogging myLogger;
 
@@ -154,7 +154,7 @@ namespace libPCSC.pcscWrapper
         }
 
         public nuint EstablishContext() =>
-            EstablishContext((nuint)0);
+            EstablishContext(0);
 
         /// <summary>
         /// The card handle is not used; only the context is checked, and on failure the returned
@@ -179,9 +179,9 @@ namespace libPCSC.pcscWrapper
         public nuint EstablishContext(nuint Scope)
         {
             myLogger.LogSep("Entering ...", LogLevel.Debug);
-            nuint hContext = (nuint)0;
+            nuint hContext = 0;
             // The two reserved arguments must be zero for the system call.
-            nuint retVal = SCardEstablishContext(Scope, (nuint)0, (nuint)0,
+            nuint retVal = SCardEstablishContext(Scope, 0, 0,
                 ref hContext);
 
             myLogger.LogAsHex("Returned Handle:", hContext, LogLevel.Debug);
@@ -228,7 +228,7 @@ namespace libPCSC.pcscWrapper
             myLogger.LogSep("Entering ...", LogLevel.Debug);
             myLogger.LogAsHex("Context : ", hContext, LogLevel.Debug);
             nuint retVal;
-            nuint pcchReaders = (nuint)0;
+            nuint pcchReaders = 0;
             byte[] bReaders;
 
             string[] rets;
@@ -349,7 +349,7 @@ namespace libPCSC.pcscWrapper
 
                 // A zero timeout only fills in the current state of each entry, so the blocking
                 // call below has a baseline to compare against.
-                nuint retVal = SCardGetStatusChange(hContext, (nuint)0,
+                nuint retVal = SCardGetStatusChange(hContext, 0,
                                                     readers, readerNums);
                 if (!ReturnValues.IsRet(retVal, PCSC_RETURN.SCARD_S_SUCCESS) &&
                     !ReturnValues.IsRet(retVal, PCSC_RETURN.SCARD_E_TIMEOUT))
@@ -414,11 +414,11 @@ namespace libPCSC.pcscWrapper
 
                 retVal = SCardGetStatusChange(hContext, 0, readers, 1);
 
-                // On failure the event state is forced to 4, so the present bit is not set and
-                // ReaderEmpty reports the reader as empty.
+                // On failure the event state is forced to UNKNOWN, so the present bit is not set
+                // and ReaderEmpty reports the reader as empty.
                 if (!ReturnValues.IsRet(retVal, PCSC_RETURN.SCARD_S_SUCCESS))
                 {
-                    readers[0].dwEventState = 4;
+                    readers[0].dwEventState = (uint)CardState.UNKNOWN;
                 }
 
                 return readers[0];
@@ -436,7 +436,7 @@ namespace libPCSC.pcscWrapper
 
                 if (!ReturnValues.IsRet(retVal, PCSC_RETURN.SCARD_S_SUCCESS))
                 {
-                    readers[0].dwEventState = 4;
+                    readers[0].dwEventState = (uint)CardState.UNKNOWN;
                 }
 
                 return readers[0];
@@ -461,21 +461,19 @@ namespace libPCSC.pcscWrapper
               // runtime.
               if (HelperClass.Is64BitRuntime())
               {
-                  ulong oldState = (ulong)readerstate.dwEventState;
-                  ulong newState = (ulong)readerstate.dwCurrentState;
-                  // Despite the names, oldState holds the event state, which is the state just
-                  // reported; only the present bit decides the result.
-                  if ((oldState & readerChange.SCARD_STATE_PRESENT) == 0)
+                  ulong eventState = readerstate.dwEventState;
+                  // The event state is the state just reported; only the present bit decides the
+                  // result.
+                  if ((eventState & readerChange.SCARD_STATE_PRESENT) == 0)
                       return true;
                   else
                       return false;
               }
               else
               {
-                  uint oldState = (uint)readerstate.dwEventState;
-                  uint newState = (uint)readerstate.dwCurrentState;
-                  if ((oldState &
-                       (uint)readerChange.SCARD_STATE_PRESENT) == 0)
+                  uint eventState = (uint)readerstate.dwEventState;
+                  if ((eventState &
+                       readerChange.SCARD_STATE_PRESENT) == 0)
                       return true;
                   else
                       return false;
@@ -488,9 +486,8 @@ namespace libPCSC.pcscWrapper
 
               myLogger.LogResult(PCSC_RETURN.SCARD_S_SUCCESS);
 
-              uint oldState = readerstate.dwEventState;
-              uint newState = readerstate.dwCurrentState;
-              if ((oldState & readerChange.SCARD_STATE_PRESENT) == 0)
+              uint eventState = readerstate.dwEventState;
+              if ((eventState & readerChange.SCARD_STATE_PRESENT) == 0)
                   return true;
               else
                   return false;
@@ -515,26 +512,24 @@ namespace libPCSC.pcscWrapper
 
                 if (HelperClass.Is64BitRuntime())
                 {
-                    ulong oldState = (ulong)readerstate.dwEventState;
-                    ulong newState = (ulong)readerstate.dwCurrentState;
+                    ulong eventState = readerstate.dwEventState;
 
                     // A card counts as usable only if it is present and not mute, that is, it
                     // answered the reset.
-                    var isMute = oldState & readerChange.SCARD_STATE_MUTE;
-                    var isPresent = oldState & readerChange.SCARD_STATE_PRESENT;
+                    var isMute = eventState & readerChange.SCARD_STATE_MUTE;
+                    var isPresent = eventState & readerChange.SCARD_STATE_PRESENT;
 
                     return (isMute == 0 && isPresent > 0);
                 }
                 else
                 {
-                    uint oldState = (uint)readerstate.dwEventState;
-                    uint newState = (uint)readerstate.dwCurrentState;
+                    uint eventState = (uint)readerstate.dwEventState;
 
-                    var isMute = oldState &
-                        (uint)readerChange.SCARD_STATE_MUTE;
+                    var isMute = eventState &
+                        readerChange.SCARD_STATE_MUTE;
 
-                    var isPresent = oldState &
-                        (uint)readerChange.SCARD_STATE_PRESENT;
+                    var isPresent = eventState &
+                        readerChange.SCARD_STATE_PRESENT;
 
                     return (isMute == 0 && isPresent > 0);
                 }
@@ -546,14 +541,13 @@ namespace libPCSC.pcscWrapper
 
                 myLogger.LogResult(PCSC_RETURN.SCARD_S_SUCCESS);
 
-                uint oldState = readerstate.dwEventState;
-                uint newState = readerstate.dwCurrentState;
+                uint eventState = readerstate.dwEventState;
 
-                var isMute = oldState &
-                    (uint)readerChange.SCARD_STATE_MUTE;
+                var isMute = eventState &
+                    readerChange.SCARD_STATE_MUTE;
 
-                var isPresent = oldState &
-                    (uint)readerChange.SCARD_STATE_PRESENT;
+                var isPresent = eventState &
+                    readerChange.SCARD_STATE_PRESENT;
 
                 return (isMute == 0 && isPresent > 0);
             }
@@ -563,9 +557,8 @@ namespace libPCSC.pcscWrapper
         {
             nuint protocol = Protocol;
 
-            // Share mode 2 is passed; the shared Protocol is offered as the preferred protocol
-            // mask.
-            nuint card = Connect(hContext, sReader, (nuint)2, ref protocol);
+            // Shared mode is passed; the shared Protocol is offered as the preferred protocol mask.
+            nuint card = Connect(hContext, sReader, (nuint)SCARD_ShareMode.SCARD_SHARE_SHARED, ref protocol);
             // The card handle is tested against the success code, not a status, so this update
             // depends on the handle value; the inner Connect has already stored the negotiated
             // protocol.
@@ -586,7 +579,7 @@ namespace libPCSC.pcscWrapper
             myLogger.LogAsHex("Context : ", hContext, LogLevel.Debug);
             myLogger.Log("Reader : ", sReader, LogLevel.Debug);
 
-            nuint card = (nuint)0;
+            nuint card = 0;
             // The value that goes in is overwritten by SCardConnect with the active protocol.
             nuint protocol = Protocol;
 
@@ -627,7 +620,7 @@ namespace libPCSC.pcscWrapper
             SCARD_IO_REQUEST pioSendPci = new SCARD_IO_REQUEST();
             // The reply is limited to 8 KB; a longer response makes SCardTransmit fail.
             byte[] Buffer = new byte[1024 * 8];
-            nuint dwdataLen = (nuint)(1024 * 8);
+            nuint dwdataLen = 1024 * 8;
             // This send request is never passed to the native call; the fixed T0 or T1 headers
             // chosen below are used instead.
             pioSendPci.cbPciLength = 1024 * 8;
@@ -638,13 +631,13 @@ namespace libPCSC.pcscWrapper
 
             // Mask 3, meaning T0 or T1, is treated as T1, so a card that negotiated T0 must be
             // passed 1 explicitly.
-            if ((dwProtocol == (nuint)2) ||
-                (dwProtocol == (nuint)3))
+            if ((dwProtocol == (nuint)Protocols.SCARD_PROTOCOL_T1) ||
+                (dwProtocol == (nuint)Protocols.SCARD_PROTOCOL_Tx))
             {
                 IO_Protocol = SCARD_IO_REQUEST.T1;
                 IO_ProtocolRecv = SCARD_IO_REQUEST.T1;
             }
-            else if (dwProtocol == (nuint)1)
+            else if (dwProtocol == (nuint)Protocols.SCARD_PROTOCOL_T0)
             {
                 IO_Protocol = SCARD_IO_REQUEST.T0;
                 IO_ProtocolRecv = SCARD_IO_REQUEST.T0;
@@ -653,7 +646,7 @@ namespace libPCSC.pcscWrapper
             {
                 myLogger.Log(" Unknown IO Protocol!!", LogLevel.Error);
                 // This status is thrown when the protocol value is none of 1, 2 or 3.
-                throw new pcscException((nuint)0x8010001F);
+                throw new pcscException((nuint)PCSC_RETURN.SCARD_E_UNSUPPORTED_FEATURE);
             }
 
             nuint cBytes = (nuint)Command.Length;
@@ -749,8 +742,8 @@ namespace libPCSC.pcscWrapper
             try
             {
                 byte[] pbRecvBuffer = new byte[2048];
-                nuint recvLength = (nuint)2048;
-                nuint bytesReturned = (nuint)0;
+                nuint recvLength = 2048;
+                nuint bytesReturned = 0;
 
                 // The control code is the feature-list request (function 0xD48 on device type
                 // 0x31). It sends no input, and recvLength is both the buffer size and the place
@@ -783,8 +776,8 @@ namespace libPCSC.pcscWrapper
             myLogger.LogAsHex("CardHandle : ", hCard, LogLevel.Debug);
 
             byte[] pbRecvBuffer = new byte[2048];
-            nuint recvLength = (nuint)2048;
-            nuint bytesReturned = (nuint)0;
+            nuint recvLength = 2048;
+            nuint bytesReturned = 0;
 
             nuint retVal = SCardControl(
                  hCard,
