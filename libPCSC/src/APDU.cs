@@ -414,8 +414,8 @@ namespace libPCSC
                     if (isExtended)
                     {
                         ret[i++] = 0;
-                        ret[i++] = System.Convert.ToByte(HelperClass.HiByte(data.Length));
-                        ret[i++] = System.Convert.ToByte(HelperClass.LoByte(data.Length));
+                        ret[i++] = HelperClass.HiByte(data.Length);
+                        ret[i++] = HelperClass.LoByte(data.Length);
                     }
                     else
                     {
@@ -434,8 +434,8 @@ namespace libPCSC
                         // The leading zero was already written before Lc when data is present.
                         // Without data it must come here, before the two Le bytes.
                         if (!hasData) ret[i++] = 0;
-                        ret[i++] = System.Convert.ToByte(HelperClass.HiByte(retDataLen));
-                        ret[i++] = System.Convert.ToByte(HelperClass.LoByte(retDataLen));
+                        ret[i++] = HelperClass.HiByte(retDataLen);
+                        ret[i++] = HelperClass.LoByte(retDataLen);
                     }
                     else
                     {
