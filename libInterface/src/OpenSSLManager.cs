@@ -73,17 +73,15 @@ namespace libInterface
 
         public static int startSSL(String Argument)
         {
-            bool t = false;
             // Runs the configured OpenSSL program without the final summary log. Stdout goes to
             // the shared SSLOutput buffer.
-            return startSSL(Argument, openSSLPath, t, false);
+            return startSSL(Argument, openSSLPath, false, false);
         }//startSSL
 
         public static int startSSL(String Argument, bool grabSTDOut)
         {
-            bool t = false;
             // Same as above, but stdout can go to sbSTDOut instead of SSLOutput.
-            return startSSL(Argument, openSSLPath, t, grabSTDOut);
+            return startSSL(Argument, openSSLPath, false, grabSTDOut);
         }//startSSL
 
         /// <summary>
@@ -97,15 +95,15 @@ namespace libInterface
 
             // Step one unpacks the bundle to PEM. Its private key is written encrypted under the
             // new password, so the old password is needed only here.
-            string com = "pkcs12 -in \"" + TempPath + "p12change_org.tmp\" -out \"" + TempPath + "p12change_intermed.tmp\" -passin " + QuoteArgument("pass:" + bundle.P12Password) + " -passout " + QuoteArgument("pass:" + NewPassword);
+            string unpackCommand = "pkcs12 -in \"" + TempPath + "p12change_org.tmp\" -out \"" + TempPath + "p12change_intermed.tmp\" -passin " + QuoteArgument("pass:" + bundle.P12Password) + " -passout " + QuoteArgument("pass:" + NewPassword);
             // Step two packs the intermediate PEM into a new PKCS#12. It reads the key with the
             // new password and protects the output with the same password.
-            string com2 = "pkcs12 -export -in \"" + TempPath + "p12change_intermed.tmp\" -out \"" + TempPath + "p12change_new.p12\" -passin " + QuoteArgument("pass:" + NewPassword) + " -passout " + QuoteArgument("pass:" + NewPassword);
+            string packCommand = "pkcs12 -export -in \"" + TempPath + "p12change_intermed.tmp\" -out \"" + TempPath + "p12change_new.p12\" -passin " + QuoteArgument("pass:" + NewPassword) + " -passout " + QuoteArgument("pass:" + NewPassword);
 
             // Each step must exit with 0 before the next one runs. A non-zero exit code returns
             // early before any temporary file is deleted.
-            if (startSSL(com) != 0) return false;
-            if (startSSL(com2) != 0) return false;
+            if (startSSL(unpackCommand) != 0) return false;
+            if (startSSL(packCommand) != 0) return false;
 
             // Reads the result back before touching the password, so the bundle never pairs new
             // bytes with the old password.
@@ -242,8 +240,8 @@ namespace libInterface
 
             if (startSSL("version", Path, false, false) == 0)
             {
-                String consoleUSAGE = SSLOutput.ToString();
-                return consoleUSAGE.ToUpper().Contains("OPENSSL");
+                String consoleOutput = SSLOutput.ToString();
+                return consoleOutput.ToUpper().Contains("OPENSSL");
 
             }
             else
@@ -261,13 +259,13 @@ namespace libInterface
 
             if (startSSL("version", Path, false, false) == 0)
             {
-                String consoleUSAGE = SSLOutput.ToString();
+                String consoleOutput = SSLOutput.ToString();
                 string ver = "";
-                if (consoleUSAGE.ToLower().Contains("1.1."))
+                if (consoleOutput.ToLower().Contains("1.1."))
                 {
                     ver = "1.1.x";
                 }
-                else if ((consoleUSAGE.ToLower().Contains("1.0.")))
+                else if ((consoleOutput.ToLower().Contains("1.0.")))
                 {
                     ver = "1.0.x";
                 }
@@ -688,7 +686,7 @@ namespace libInterface
                 "challengePassword_max\t\t= 20\n" +
                 "unstructuredName\t\t= An optional company name\n";
 
-            String attributes2 =
+            String usrCert =
             "                [ usr_cert ]\n" +
             "basicConstraints=CA:FALSE\n" +
             "nsComment\t\t\t= \"OpenSSL Generated Certificate\"\n" +
@@ -739,7 +737,7 @@ namespace libInterface
                               "\n" +
                               OpenSSLManager.getExtension(Signature, KeyEnc, DataEnc) +
                               attributes +
-                              attributes2;
+                              usrCert;
 
             File.WriteAllText(TempPath + "cardman.config", config);
         }
@@ -869,7 +867,7 @@ namespace libInterface
                 "challengePassword_max\t\t= 20\n" +
                 "unstructuredName\t\t= An optional company name\n";
 
-            String attributes2 =
+            String usrCert =
             "                [ usr_cert ]\n" +
             "basicConstraints=CA:FALSE\n" +
             "nsComment\t\t\t= \"OpenSSL Generated Certificate\"\n" +
@@ -916,7 +914,7 @@ namespace libInterface
                               "\n" +
                               getExtension(Signature, KeyEnc, DataEnc) +
                               attributes + 
-                              attributes2;
+                              usrCert;
             
 
             File.WriteAllText(TempPath + "cardman.config", config);

@@ -696,7 +696,7 @@ namespace libInterface
       }
       else
       {
-        UIFunctions.LoginReturn _loginResult = UIFunctions.LoginReturn.noPinPad;
+        UIFunctions.LoginReturn loginResult = UIFunctions.LoginReturn.noPinPad;
         // Pins are looked up by two-digit decimal id, e.g. 3 becomes "03".
         PinInfo myInfo = myGlobals.getPinInfoByPinId(pinID.ToString("00"));
         if (myInfo != null)
@@ -732,14 +732,14 @@ namespace libInterface
           PinPadDialog.ShowDialog();
         }
         myTask.Wait();
-        _loginResult = myTask.Result.Item1;
+        loginResult = myTask.Result.Item1;
         // A missing pin pad or a cancelled entry returns false without a message; a reset result
         // does so as well.
-        if (!(_loginResult == UIFunctions.LoginReturn.noPinPad || _loginResult == UIFunctions.LoginReturn.pinInputCanceled))
+        if (!(loginResult == UIFunctions.LoginReturn.noPinPad || loginResult == UIFunctions.LoginReturn.pinInputCanceled))
         {
           if (myCard.Connected)
           {
-            if (_loginResult == UIFunctions.LoginReturn.success)
+            if (loginResult == UIFunctions.LoginReturn.success)
             {
               // Tells the other plug-ins first, so those sharing a global pin can mark themselves
               // verified.
@@ -747,7 +747,7 @@ namespace libInterface
               this.PinVerified = true;
               return true;
             }
-            else if (_loginResult != UIFunctions.LoginReturn.reset)
+            else if (loginResult != UIFunctions.LoginReturn.reset)
             {
 
               MessageBox.Show("Login fehlgeschlagen");
@@ -784,10 +784,10 @@ namespace libInterface
       if (args.Event == ControlCode.PinEntered)
       {
         string globalPin = args.Params.Get("GLOBALPIN");
-        string _pinID = args.Params.Get("PIN");
+        string eventPinID = args.Params.Get("PIN");
         // Pin ids in events are two-digit hex text, e.g. 0x0A becomes "0A", matching what
         // PinEntered sends.
-        if (globalPin.ToUpper() == "TRUE" && _pinID == this.pinID.ToString("X2"))
+        if (globalPin.ToUpper() == "TRUE" && eventPinID == this.pinID.ToString("X2"))
         {
           this.PinVerified = true;
         }
