@@ -58,9 +58,9 @@ namespace libInterface
             {
                 // The modulus goes under tag 0x81 and the public exponent under tag 0x82. Both are
                 // wrapped in the two-byte tag 0x7F49.
-                byte[] Elem = TLVObject.generateTLVObject((byte)0x81, m);
-                byte[] Elem2 = TLVObject.generateTLVObject((byte)0x82, pubExponent);
-                return TLVObject.generateTLVObject((short) 0x7F49, SBConvert.Combine(Elem, Elem2));
+                byte[] modulusTLV = TLVObject.generateTLVObject((byte)0x81, m);
+                byte[] exponentTLV = TLVObject.generateTLVObject((byte)0x82, pubExponent);
+                return TLVObject.generateTLVObject((short) 0x7F49, SBConvert.Combine(modulusTLV, exponentTLV));
             }
         }
         public Byte[] PublicTLVTCOS4
@@ -69,9 +69,9 @@ namespace libInterface
             {
                 // This layout wraps modulus and exponent as two INTEGER (0x02) elements inside a
                 // SEQUENCE (0x30), in that order.
-                byte[] Elem = TLVObject.generateTLVObject((byte)0x02, m);
-                byte[] Elem2 = TLVObject.generateTLVObject((byte)0x02, pubExponent);
-                return TLVObject.generateTLVObject((byte)0x30, SBConvert.Combine(Elem, Elem2));
+                byte[] modulusTLV = TLVObject.generateTLVObject((byte)0x02, m);
+                byte[] exponentTLV = TLVObject.generateTLVObject((byte)0x02, pubExponent);
+                return TLVObject.generateTLVObject((byte)0x30, SBConvert.Combine(modulusTLV, exponentTLV));
             }
         }
 
