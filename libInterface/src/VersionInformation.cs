@@ -113,11 +113,11 @@ namespace libInterface
             get
             {
                 int p = PlatformID;
-                // 4 and 6 are PlatformID.Unix and PlatformID.MacOSX. 128 also counts as Unix.
+                // 128, which PlatformID does not name, also counts as Unix.
                 return p switch
                 {
-                    4 => true,
-                    6 => true,
+                    (int)System.PlatformID.Unix => true,
+                    (int)System.PlatformID.MacOSX => true,
                     128 => true,
                     _ => false
                 };
