@@ -245,7 +245,7 @@ namespace libPCSC.pcscWrapper
             // The whole block is written in one piece, without the OS cache and straight through
             // to the card. This way the card sees one 512-byte sector write and not a buffered or
             // partial one.
-            using System.IO.FileStream fi = new System.IO.FileStream(sFile, System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.Write, 512, FILE_FLAG_NO_BUFFERING | System.IO.FileOptions.WriteThrough);
+            using System.IO.FileStream fi = new System.IO.FileStream(sFile, System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.Write, BLOCK_SIZE, FILE_FLAG_NO_BUFFERING | System.IO.FileOptions.WriteThrough);
 
             fi.Write(bTemp, 0, bTemp.Length);
             fi.Flush();
@@ -265,7 +265,7 @@ namespace libPCSC.pcscWrapper
                           System.IO.FileMode.Open,
                           System.IO.FileAccess.Read,
                           System.IO.FileShare.Read,
-                          512,
+                          BLOCK_SIZE,
                           FILE_FLAG_NO_BUFFERING | System.IO.FileOptions.WriteThrough);
 
                 myLogger.Log("Now i'm reading", LogLevel.Debug);
@@ -273,7 +273,7 @@ namespace libPCSC.pcscWrapper
                 // The buffer is twice the block size, but only the first 512 bytes are ever
                 // filled. Callers read just the header and the framed payload inside that range.
                 byte[] bData = new byte[1024];
-                fi.Read(bData, 0, 512);
+                fi.Read(bData, 0, BLOCK_SIZE);
                 myLogger.Log("Position: " + fi.Position.ToString(), LogLevel.Debug);
 
                 fi.Close();
@@ -821,7 +821,7 @@ namespace libPCSC.pcscWrapper
 
                 // Fewer than two bytes cannot hold a status word, and more than 510 would read
                 // past the 512-byte block, so either one yields null.
-                if ((iResultLength < 2) || (iResultLength > 510))
+                if ((iResultLength < 2) || (iResultLength > BLOCK_SIZE - 2))
                 {
                     return null;
                 }

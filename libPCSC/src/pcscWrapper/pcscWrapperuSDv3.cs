@@ -452,7 +452,7 @@ namespace libPCSC.pcscWrapper
                         {
                             // An unbuffered frame under 508 bytes (512 minus the 4-byte header) is
                             // the last one.
-                            if (len < 508) // Unbuffered < must be 512 Bytes  !!!!!
+                            if (len < BLOCK_SIZE - 4) // Unbuffered < must be 512 Bytes  !!!!!
                             return bData;
                             nData += len;
                         }
