@@ -1120,7 +1120,7 @@ namespace libInterface
 
 				if (answer)
 				{
-					bool b;
+					bool written;
 					// Re-selects the certificate file with FCP output to learn its current size.
 					// If the file does not exist, the FCP parse decides whether to go on.
 					cResponse = myCard.SelectFilebyID(FID, eFileInfo.FileInfo_FCP);
@@ -1154,7 +1154,7 @@ namespace libInterface
 						{
 							myCard.deleteFile();
 						}
-						b = writeCertificateToNewFile(NewCert, myCard, AID, FID, NewCertFileFCP).Success;
+						written = writeCertificateToNewFile(NewCert, myCard, AID, FID, NewCertFileFCP).Success;
 					}
 					else if (RNR.Length <= 0)
 					{
@@ -1166,14 +1166,14 @@ namespace libInterface
 						// A fixed-size file is written in full, and the zero padding clears what
 						// is left of a longer old certificate. A certificate larger than the file
 						// is refused.
-						byte[] td = new byte[iActFileSize];
-						Array.Copy(NewCert.RawData, td, NewCert.RawData.Length);
-						b = myCard.writeBinaryFile(td).Success;
+						byte[] paddedCert = new byte[iActFileSize];
+						Array.Copy(NewCert.RawData, paddedCert, NewCert.RawData.Length);
+						written = myCard.writeBinaryFile(paddedCert).Success;
 					}
 					else
 					{
 						//Recordoriented
-						b = myCard.updateRecordIntNr(RNR, NewCert.RawData).Success;
+						written = myCard.updateRecordIntNr(RNR, NewCert.RawData).Success;
 					}
 
 					// The result texts are prepared but not shown; only the boolean reaches the
@@ -1187,7 +1187,7 @@ namespace libInterface
 						sCaption = "Zertifikatsimport";
 					}
 
-					if (b)
+					if (written)
 					{
 						if (l == Languages.EN)
 						{
@@ -1206,7 +1206,7 @@ namespace libInterface
 					{
 						sInfo = "Zertifikatsimport fehl geschlagen !";
 					}
-					return b;
+					return written;
 				}
 			}
 			catch (Exception)
@@ -1254,7 +1254,7 @@ namespace libInterface
 
 			if (answer)
 			{
-				bool b;
+				bool written;
 				
 				CardResponse cResponse = myCard.SelectFilebyID(FID, eFileInfo.FileInfo_FCP);
 				if (cResponse == null) { return false; }
@@ -1282,7 +1282,7 @@ namespace libInterface
 					{
 						myCard.deleteFile();
 					}
-					b = writeCertificateToNewFile(NewCert, myCard, AID, FID, NewCertFileFCP).Success;
+					written = writeCertificateToNewFile(NewCert, myCard, AID, FID, NewCertFileFCP).Success;
 				}
 				else if (RNR.Length <= 0)
 				{
@@ -1291,18 +1291,18 @@ namespace libInterface
 					{
 						return false;
 					}
-					byte[] td = new byte[iActFileSize];
-					Array.Copy(NewCert.RawData, td, NewCert.RawData.Length);
-					b = myCard.writeBinaryFile(td).Success;
+					byte[] paddedCert = new byte[iActFileSize];
+					Array.Copy(NewCert.RawData, paddedCert, NewCert.RawData.Length);
+					written = myCard.writeBinaryFile(paddedCert).Success;
 				}
 				else
 				{
 					//Recordoriented
-					b = myCard.updateRecordIntNr(RNR, NewCert.RawData).Success;
+					written = myCard.updateRecordIntNr(RNR, NewCert.RawData).Success;
 				}
 
 
-				return b;
+				return written;
 			}
 
 			return false;
