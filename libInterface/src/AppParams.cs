@@ -96,26 +96,26 @@ namespace libInterface
                             }
 
                             // Rows without a type are treated as strings.
-                            string s = "String";
+                            string type = "String";
 
                             if (theRow.Table.Columns.Contains(colType) && (theRow[colType] != System.DBNull.Value))
                             {
-                                s = (string)theRow[colType];
+                                type = (string)theRow[colType];
                             }
 
                             // Rows without a persistent value count as persistent; any text other
                             // than "true", in any case, counts as false.
-                            bool b = true;
+                            bool persistent = true;
                             if (theRow.Table.Columns.Contains(colPersistent) && (theRow[colPersistent] != System.DBNull.Value))
                             {
-                                b = ((string)theRow[colPersistent]).ToLower().Equals("true");
+                                persistent = ((string)theRow[colPersistent]).ToLower().Equals("true");
                             }
 
                             AppParam ap = new AppParam((string)theRow[colPlugin],
                                                        (string)theRow[colName],
                                                        (string)theRow[colValue],
-                                                       s,
-                                                       b);
+                                                       type,
+                                                       persistent);
                              myParams.Add(ap);
                         }
                     }
@@ -187,7 +187,7 @@ namespace libInterface
         private static bool setParam(string Plugin, string Name, string Value, string type, bool bPersistent)
         {
             readParams();
-            bool b = false;
+            bool found = false;
             if (myParams != null)
             {
                 foreach (AppParam ap in myParams)
@@ -196,11 +196,11 @@ namespace libInterface
                     {
                         ap.Value = Value;
                         ap.Type = type;
-                        b = true;
+                        found = true;
                         break;
                     }
                 }
-                if (!b)
+                if (!found)
                 {
                     AppParam myParam = new AppParam(Plugin,
                                                         Name,
