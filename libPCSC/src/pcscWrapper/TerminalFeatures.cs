@@ -59,45 +59,45 @@ namespace libPCSC.pcscWrapper
             for (int i = 0; (i + 5) < (long)iLenData.ToUInt32(); i += 6)
             {
                 // E.g. bytes 42 33 00 12 give control code 0x42330012.
-                UIntPtr dContrl = (UIntPtr)((bData[i + 2] << 24) + (bData[i + 3] << 16) + (bData[i + 4] << 8) + bData[i + 5]);
+                UIntPtr controlCode = (UIntPtr)((bData[i + 2] << 24) + (bData[i + 3] << 16) + (bData[i + 4] << 8) + bData[i + 5]);
                 // Unknown tags are ignored; a repeated tag keeps the last value.
                 switch (bData[i])
                 {
                     case FEATURE_VERIFY_PIN_START:
-                        Verify_Pin_Start = dContrl;
+                        Verify_Pin_Start = controlCode;
                         break;
                     case FEATURE_VERIFY_PIN_FINISH:
-                        Verify_Pin_Finish = dContrl;
+                        Verify_Pin_Finish = controlCode;
                         break;
                     case FEATURE_MODIFY_PIN_START:
-                        Modify_Pin_Start = dContrl;
+                        Modify_Pin_Start = controlCode;
                         break;
                     case FEATURE_MODIFY_PIN_FINISH:
-                        Modify_Pin_Finish = dContrl;
+                        Modify_Pin_Finish = controlCode;
                         break;
                     case FEATURE_GET_KEY_PRESSED:
-                        Get_Key_Pressed = dContrl;
+                        Get_Key_Pressed = controlCode;
                         break;
                     case FEATURE_VERIFY_PIN_DIRECT:
-                        Verify_Pin_Direct = dContrl;
+                        Verify_Pin_Direct = controlCode;
                         break;
                     case FEATURE_MODIFY_PIN_DIRECT:
-                        Modify_Pin_Direct = dContrl;
+                        Modify_Pin_Direct = controlCode;
                         break;
                     case FEATURE_MCT_READER_DIRECT:
-                        MCT_Reader_Direct = dContrl;
+                        MCT_Reader_Direct = controlCode;
                         break;
                     case FEATURE_MCT_UNIVERSAL:
-                        MCT_Universal = dContrl;
+                        MCT_Universal = controlCode;
                         break;
                     case FEATURE_IFD_PIN_PROPERTIES:
-                        IFD_Pin_Prop = dContrl;
+                        IFD_Pin_Prop = controlCode;
                         break;
                     case FEATURE_EXECUTE_PACE:
-                        Execute_Pace = dContrl;
+                        Execute_Pace = controlCode;
                         break;
                     case FEATURE_ABORT:
-                        Abort = dContrl;
+                        Abort = controlCode;
                         break;
                 }
             }
