@@ -91,7 +91,7 @@ namespace Host
             return new SmartCard(new pcscWrapperLocal(), reader);
         }
 
-        private new void Show(UserControl c)
+        private void Show(UserControl c)
         {
             View.Controls.Clear();
             c.Dock = DockStyle.Fill;
