@@ -345,7 +345,6 @@ namespace libInterface
 				{
 					return null;
 				}
-				byte[] bCert = cResponse.Response;
 				// Trailing bytes after the DER structure, such as file padding, are cut off by
 				// CertGenerator.
 				return CertGenerator(cResponse.Response);
@@ -501,7 +500,7 @@ namespace libInterface
 					return false;
 				}
 
-				i += (int)(bCert[2] << 8) + bCert[3] + 4;
+				i += (bCert[2] << 8) + bCert[3] + 4;
 				if (bCert.Length != i)
 				{
 					// Works on a local copy only; the caller's array is never changed.
@@ -533,14 +532,13 @@ namespace libInterface
 			}
 			try
 			{
-				int i;
-				i = 0;
+				int i = 0;
 				if (bCert[0] != 0x30)
 				{
 					return null;
 				}
 
-				i += (int)(bCert[2] << 8) + bCert[3] + 4;
+				i += (bCert[2] << 8) + bCert[3] + 4;
 				byte[] bTemp;
 				if (bCert.Length != i)
 				{
@@ -554,7 +552,7 @@ namespace libInterface
 				// Check for sequence before OID
 				if (bCert[4] == 0x06 && bCert[5] == 0x03 && bCert[6] == 0x55 && bCert[7] == 0x04 && bCert[8] == 0x24)
 				{
-					i = (int)(bCert[11] << 8) + bCert[12] + 4;
+					i = (bCert[11] << 8) + bCert[12] + 4;
 					bTemp = new byte[i];
 					for (int m = 0; m < bTemp.Length; m++)
 					{
@@ -598,8 +596,7 @@ namespace libInterface
 				if (!cResponse.Success) { return cResponse; }
 				cResponse = myCard.SelectFilebyID(FID);
 				if (!cResponse.Success) { return cResponse; }
-				CardResponse t = myCard.writeBinaryFile(buf);
-				return t;
+				return myCard.writeBinaryFile(buf);
 			}
 			catch (Exception)
 			{
@@ -773,9 +770,7 @@ namespace libInterface
 				{
 					// Unreadable files and non-certificate data throw, are caught, and give null.
 					// A cancelled dialog also gives null.
-					byte[] _cert = System.IO.File.ReadAllBytes(OFD.FileName);
-					X509Certificate2 myX509Cert = new X509Certificate2(_cert);
-					return myX509Cert;
+					return new X509Certificate2(System.IO.File.ReadAllBytes(OFD.FileName));
 				}
 			}
 			catch (Exception)
@@ -990,9 +985,9 @@ namespace libInterface
 		public static bool importCert(X509Certificate2 NewCert, Languages l, SmartCard myCard, string AID, string FID, string FIDPublic, string RNR, bool deletable, KeyInfo kInfo = null)
 		{
 			myCard.BeginTransaction();
-			bool t = importCertEnveloped(NewCert, l, myCard, AID, FID, FIDPublic, RNR, deletable, kInfo);
+			bool imported = importCertEnveloped(NewCert, l, myCard, AID, FID, FIDPublic, RNR, deletable, kInfo);
 			myCard.EndTransaction();
-			return t;
+			return imported;
 		}
 
 		/// <summary>
