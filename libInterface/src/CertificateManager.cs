@@ -1343,19 +1343,19 @@ namespace libInterface
 		/// <returns></returns>
 		public static bool DeleteCert(Languages l, SmartCard myCard, string AID, string FID, string RNR, bool CertDeletable, bool bSilent)
 		{
-			bool doit = true;
+			bool confirmed = true;
 			if (!bSilent)
 			{
 				if (l == Languages.DE)
 				{
-					doit = (MessageBox.Show("Möchten Sie das Zertifikat wirklich löschen ?", "", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK);
+					confirmed = (MessageBox.Show("Möchten Sie das Zertifikat wirklich löschen ?", "", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK);
 				}
 				else if (l == Languages.EN)
 				{
-					doit = (MessageBox.Show("Do you really want to delete this certificate?", "", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK);
+					confirmed = (MessageBox.Show("Do you really want to delete this certificate?", "", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK);
 				}
 			}
-			if (doit)
+			if (confirmed)
 			{
 				if (deleteCertificate(myCard, AID, FID, RNR, CertDeletable).Success)
 				{
