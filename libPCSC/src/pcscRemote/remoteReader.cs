@@ -130,7 +130,7 @@ namespace libPCSC.pcscRemote
         {
             while (!stopThread)
             {
-                string sString = "";
+                string sReply = "";
                 string sURL = myConfig.uri + "?action=fetch&id=" + id.ToString();
                 if (ProviderQeue != "")
                 {
@@ -147,11 +147,11 @@ namespace libPCSC.pcscRemote
                         {
                             // Read the entire stream content
                             StreamReader readStream = new StreamReader(responseStream);
-                            sString = readStream.ReadToEnd();
+                            sReply = readStream.ReadToEnd();
                         }
                         if (onCommand != null)
                         {
-                            onCommand(this, new CommandArgs(sString));
+                            onCommand(this, new CommandArgs(sReply));
                         }
 
                     }

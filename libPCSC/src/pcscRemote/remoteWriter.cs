@@ -81,7 +81,7 @@ namespace libPCSC.pcscRemote
         /// </summary>
         public string Command(int dad, string Data)
         {
-            string sString = "";
+            string sReply = "";
             try
             {
                 // Data is put into the query string as is, without escaping.
@@ -93,16 +93,16 @@ namespace libPCSC.pcscRemote
                     {
                         // Read the entire stream content
                         StreamReader readStream = new StreamReader(responseStream);
-                        sString = readStream.ReadToEnd();
+                        sReply = readStream.ReadToEnd();
                     }
                 }
                 response.Close();
             }
             catch (Exception)
             {
-                sString = "";
+                sReply = "";
             }
-            return sString;
+            return sReply;
         }
     }
 }
