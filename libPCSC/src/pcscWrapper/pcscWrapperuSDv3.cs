@@ -176,7 +176,7 @@ namespace libPCSC.pcscWrapper
             byte[] bData = { 0x20, 0x11, 0x01, 0x00, 0x00 };
 
             FileStream f = null;
-            int nTimeOut = 250;
+            int nOpenTries = 250;
             // Drive names on Linux come without the trailing slash.
             if (RunningPlatform() != Platform.Windows && !DriveName.EndsWith("/"))
             {
@@ -205,7 +205,7 @@ namespace libPCSC.pcscWrapper
                 Thread.Sleep(1000);
                 // Up to 250 open attempts with no delay between them; failures are swallowed and f
                 // stays null.
-                for (int i = 0; i < nTimeOut; i++)
+                for (int i = 0; i < nOpenTries; i++)
                 {
                     try
                     {
