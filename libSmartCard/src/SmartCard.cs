@@ -75,7 +75,7 @@ namespace libSmartCard
         public void Disconnect()
         {
             if (hCard != 0)
-                pcsc.Disconnect(hCard, (nuint)(int)SCARD_Disposition.SCARD_LEAVE_CARD);
+                pcsc.Disconnect(hCard, (nuint)SCARD_Disposition.SCARD_LEAVE_CARD);
             hCard = 0;
             pcsc.ReleaseContext(hContext);
         }
@@ -126,7 +126,7 @@ namespace libSmartCard
         public void EndTransaction()
         {
             if (transactionDepth > 0 && --transactionDepth == 0)
-                pcsc.EndTransAction(hCard, (nuint)(int)SCARD_Disposition.SCARD_LEAVE_CARD);
+                pcsc.EndTransAction(hCard, (nuint)SCARD_Disposition.SCARD_LEAVE_CARD);
         }
 
         /// <summary>

@@ -253,7 +253,7 @@ namespace libPCSC.pcscWrapper
 
             // The length from the first call is reused; if a reader is plugged in between the two
             // calls, the second call can fail with a buffer-too-small status and throw.
-            bReaders = new byte[(int)(uint)pcchReaders];
+            bReaders = new byte[(int)pcchReaders];
             retVal = SCardListReaders(hContext, null, bReaders, ref pcchReaders);
 
             if (!ReturnValues.IsRet(retVal, PCSC_RETURN.SCARD_S_SUCCESS))
@@ -666,8 +666,8 @@ namespace libPCSC.pcscWrapper
             {
                 // Only the byte count that SCardTransmit reported is copied, so the result
                 // includes the two status-word bytes at its end.
-                byte[] res = new byte[(int)(uint)dwdataLen];
-                for (int i = 0; i < (int)(uint)dwdataLen; i++)
+                byte[] res = new byte[(int)dwdataLen];
+                for (int i = 0; i < (int)dwdataLen; i++)
                     res[i] = Buffer[i];
 
                 myLogger.Log("Ret. : ", res, LogLevel.Debug);
